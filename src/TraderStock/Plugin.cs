@@ -50,7 +50,7 @@ public class Plugin : BaseUnityPlugin {
       Rules.Clear();
     };
 
-    new Harmony(GUID).PatchAll(typeof(AvailableItemsPatch));
+    new Harmony(GUID).CreateClassProcessor(typeof(AvailableItemsPatch)).Patch();
     Logger.LogInfo(NAME + " " + VERSION + " loaded.");
   }
 

@@ -1,0 +1,210 @@
+// Stand-in for the game Valheim (assembly_valheim): characters, their damage, drops, AI and spawners.
+using System;
+using System.Collections.Generic;
+using UnityEngine;
+
+public class Heightmap : MonoBehaviour
+{
+    [Flags]
+    public enum Biome
+    {
+        None = 0, Meadows = 1, Swamp = 2, Mountain = 4, BlackForest = 8, Plains = 16,
+        AshLands = 32, DeepNorth = 64, Ocean = 256, Mistlands = 512, All = 895
+    }
+}
+
+public class HitData
+{
+    public struct DamageTypes
+    {
+        public float m_damage, m_blunt, m_slash, m_pierce, m_fire;
+
+        public void Modify(float multiplier)
+        {
+            m_damage *= multiplier; m_blunt *= multiplier; m_slash *= multiplier; m_pierce *= multiplier; m_fire *= multiplier;
+        }
+
+        public float GetTotalDamage() => m_damage + m_blunt + m_slash + m_pierce + m_fire;
+    }
+
+    public DamageTypes m_damage;
+    public ZDOID m_attacker;
+
+    public void SetAttacker(Character attacker) => m_attacker = attacker ? attacker.GetZDOID() : ZDOID.None;
+
+    public Character GetAttacker()
+    {
+        GameObject go = ZNetScene.instance?.FindInstance(m_attacker);
+        return go ? go.GetComponent<Character>() : null;
+    }
+}
+
+public class Character : MonoBehaviour
+{
+    public string m_name = "";
+    public bool m_boss;
+    public float m_health = 10f;
+    protected ZNetView m_nview;
+    private int m_level = 1;
+
+    protected virtual void Awake()
+    {
+        m_nview = GetComponent<ZNetView>();
+        if (m_nview != null && m_nview.IsValid()) m_level = m_nview.GetZDO().GetInt(ZDOVars.s_level, 1);
+    }
+
+    public int GetLevel() => m_level;
+
+    public void SetLevel(int level)
+    {
+        m_level = level;
+        if (m_nview != null && m_nview.IsValid()) m_nview.GetZDO().Set(ZDOVars.s_level, level);
+    }
+
+    public bool IsBoss() => m_boss;
+    public virtual bool IsPlayer() => false;
+    public bool IsTamed() => m_nview != null && m_nview.IsValid() && m_nview.GetZDO().GetBool(ZDOVars.s_tamed, false);
+    public void SetTamed(bool tamed) => m_nview.GetZDO().Set(ZDOVars.s_tamed, tamed);
+    public ZDOID GetZDOID() => m_nview != null && m_nview.IsValid() ? m_nview.GetZDO().m_uid : ZDOID.None;
+    public float GetHealth() => m_health;
+
+    /// <summary>A hit is handled by the character's owner.</summary>
+    public void Damage(HitData hit) => RPC_Damage(ZNet.GetUID(), hit);
+
+    private void RPC_Damage(long sender, HitData hit)
+    {
+        if (!m_nview.IsOwner()) return;
+        m_health -= hit.m_damage.GetTotalDamage();
+    }
+}
+
+public class Humanoid : Character
+{
+    protected Inventory m_inventory = new Inventory();
+    public Inventory GetInventory() => m_inventory;
+}
+
+public class Player : Humanoid
+{
+    public static Player m_localPlayer;
+    public string m_playerName = "";
+    public HashSet<string> m_knownMaterial = new HashSet<string>();
+    public Dictionary<string, int> m_knownStations = new Dictionary<string, int>();
+
+    public override bool IsPlayer() => true;
+    public string GetPlayerName() => m_playerName;
+    public void SetLocalPlayer() => m_localPlayer = this;
+
+    /// <summary>
+    /// Discovery (<paramref name="discover"/>): every material known and the station level seen; crafting: the materials at hand.
+    /// </summary>
+    public bool HaveRequirements(Recipe recipe, bool discover, int qualityLevel, int amount = 1)
+    {
+        if (discover && recipe.m_craftingStation != null && !KnowStationLevel(recipe.m_craftingStation.m_name, recipe.m_minStationLevel)) return false;
+        return HaveRequirementItems(recipe, discover, qualityLevel, amount);
+    }
+
+    private bool HaveRequirementItems(Recipe piece, bool discover, int qualityLevel, int amount)
+    {
+        foreach (Piece.Requirement requirement in piece.m_resources)
+        {
+            string name = requirement.m_resItem.m_itemData.m_shared.m_name;
+            if (discover ? !m_knownMaterial.Contains(name) : m_inventory.CountItems(name) < requirement.GetAmount(qualityLevel) * amount) return false;
+        }
+        return true;
+    }
+
+    private bool KnowStationLevel(string name, int level) => m_knownStations.TryGetValue(name, out int known) && known >= level;
+}
+
+public class CharacterDrop : MonoBehaviour
+{
+    [Serializable]
+    public class Drop
+    {
+        public GameObject m_prefab;
+        public int m_amountMin = 1;
+        public int m_amountMax = 1;
+        public float m_chance = 1f;
+        public bool m_onePerPlayer;
+        public bool m_levelMultiplier = true;
+    }
+
+    public List<Drop> m_drops = new List<Drop>();
+    private Character m_character;
+
+    private void Awake() => m_character = GetComponent<Character>();
+
+    /// <summary>Rolls each configured drop: its chance, then its amount; a level multiplier scales both by the level.</summary>
+    public List<KeyValuePair<GameObject, int>> GenerateDropList()
+    {
+        var result = new List<KeyValuePair<GameObject, int>>();
+        int level = m_character ? Math.Max(1, m_character.GetLevel()) : 1;
+        foreach (Drop drop in m_drops)
+        {
+            if (drop.m_prefab == null) continue;
+            float chance = drop.m_levelMultiplier ? drop.m_chance * level : drop.m_chance;
+            if (UnityEngine.Random.value >= chance) continue;
+            int amount = UnityEngine.Random.Range(drop.m_amountMin, drop.m_amountMax + 1);
+            if (drop.m_levelMultiplier) amount *= level;
+            if (drop.m_onePerPlayer) amount = ZNet.instance.GetNrOfPlayers();
+            if (amount > 0) result.Add(new KeyValuePair<GameObject, int>(drop.m_prefab, amount));
+        }
+        return result;
+    }
+}
+
+public class BaseAI : MonoBehaviour
+{
+    protected Character m_character;
+    protected ZNetView m_nview;
+
+    private void Awake()
+    {
+        m_character = GetComponent<Character>();
+        m_nview = GetComponent<ZNetView>();
+    }
+}
+
+public class EnemyHud : MonoBehaviour
+{
+    public class HudData
+    {
+        public Character m_character;
+    }
+}
+
+public class CreatureSpawner : MonoBehaviour
+{
+    public GameObject m_creaturePrefab;
+    private ZNetView m_nview;
+
+    private void Awake() => m_nview = GetComponent<ZNetView>();
+
+    private ZNetView Spawn()
+    {
+        GameObject creature = UnityEngine.Object.Instantiate(m_creaturePrefab, transform.position, Quaternion.identity);
+        ZNetView view = creature.GetComponent<ZNetView>();
+        view.GetZDO().Set(ZDOVars.s_spawnTime, ZNet.instance.GetTime().Ticks);
+        return view;
+    }
+}
+
+public class SpawnSystem : MonoBehaviour
+{
+    [Serializable]
+    public class SpawnData
+    {
+        public GameObject m_prefab;
+    }
+
+    private ZNetView m_nview;
+
+    private void Awake() => m_nview = GetComponent<ZNetView>();
+
+    private void Spawn(SpawnData critter, Vector3 spawnPoint, bool eventSpawner)
+    {
+        GameObject creature = UnityEngine.Object.Instantiate(critter.m_prefab, spawnPoint, Quaternion.identity);
+        creature.GetComponent<ZNetView>().GetZDO().Set(ZDOVars.s_spawnTime, ZNet.instance.GetTime().Ticks);
+    }
+}
