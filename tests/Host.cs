@@ -3,6 +3,7 @@ using System.IO;
 using System.Text;
 using BepInEx;
 using BepInEx.Bootstrap;
+using BepInEx.Configuration;
 using UnityEngine;
 using Xunit;
 
@@ -19,10 +20,23 @@ namespace Tests
         {
             Paths.ConfigPath = Path.Combine(Path.GetTempPath(), "valheim-mods-tests-" + Guid.NewGuid().ToString("N"));
             System.Console.SetOut(new Tee(System.Console.Out));
-            StandInWorld.Start(Array.Empty<GameObject>(), "Tester");
+            StandInWorld.Start(Prefabs(), "Tester");
             Chainloader.Start(AppContext.BaseDirectory);
             Terminal.InitTerminal();
         }
+
+        private static GameObject[] Prefabs()
+        {
+            GameObject sword = StandInWorld.NewPrefab("SwordIron", typeof(ItemDrop));
+            sword.GetComponent<ItemDrop>().m_itemData.m_shared = new ItemDrop.ItemData.SharedData
+                { m_name = "$item_sword_iron", m_itemType = ItemDrop.ItemData.ItemType.OneHandedWeapon };
+            GameObject greydwarf = StandInWorld.NewPrefab("Greydwarf", typeof(ZNetView), typeof(Character), typeof(CharacterDrop));
+            return new[] { sword, greydwarf };
+        }
+
+        /// <summary>A loaded plug-in's setting, as its Awake bound it.</summary>
+        public static ConfigEntry<T> Setting<T>(string guid, string section, string key) =>
+            Chainloader.PluginInfos[guid].Instance.Config.Bind(section, key, default(T));
 
         /// <summary>Everything the mods and the loader have logged so far.</summary>
         public static string Log

@@ -16,11 +16,21 @@ namespace Tests
         [InlineData("dordaren.inputfocusguard", "InputFocusGuard 1.0.2 loaded")]
         [InlineData("dordaren.spawnlimiter", "SpawnLimiter 1.1.0 loaded")]
         [InlineData("dordaren.diagnostics", "BellaFen 1.4.0 loaded")]
+        [InlineData("dordaren.gatedlootunidentified", "GatedLootUnidentified 1.13.0 active with EpicLoot")]
+        [InlineData("dordaren.enchanttablechestfix", "Set-piece tooltip de-duplication active")]
         public void PluginLoadsAndRunsAwake(string guid, string loadLine)
         {
             Assert.True(Chainloader.PluginInfos.TryGetValue(guid, out var info));
             Assert.NotNull(info.Instance);
             Assert.Contains("[Info   :" + info.Metadata.Name + "] " + loadLine, Host.Log);
+        }
+
+        [Fact]
+        public void EpicLootModsFindEveryEpicLootTarget()
+        {
+            Assert.DoesNotContain("[Warning:GatedLootUnidentified]", Host.Log);
+            foreach (string failure in new[] { "FreezeFix disabled", "Sacrifice list disabled", "Table refund patch failed", "Cost label patch failed", "GetMundaneSetPieces not found" })
+                Assert.DoesNotContain(failure, Host.Log);
         }
     }
 }

@@ -49,6 +49,8 @@ namespace UnityEngine
             return copy;
         }
 
+        public static T Instantiate<T>(T original, Transform parent, bool worldPositionStays) where T : Object => Instantiate(original, parent);
+
         public static T Instantiate<T>(T original, Transform parent) where T : Object
         {
             GameObject source = original as GameObject ?? ((Component)(Object)original).gameObject;
@@ -229,6 +231,17 @@ namespace UnityEngine
         public bool TryGetComponent<T>(out T component) => m_gameObject.TryGetComponent(out component);
         public T GetComponentInChildren<T>(bool includeInactive = false) => m_gameObject.GetComponentInChildren<T>(includeInactive);
         public T[] GetComponentsInChildren<T>(bool includeInactive = false) => m_gameObject.GetComponentsInChildren<T>(includeInactive);
+
+        public T GetComponentInParent<T>(bool includeInactive = false)
+        {
+            for (Transform t = transform; t != null; t = t.parent)
+                if (includeInactive || t.gameObject.activeInHierarchy)
+                {
+                    T found = t.gameObject.GetComponent<T>();
+                    if (found != null) return found;
+                }
+            return default;
+        }
     }
 
     public class Transform : Component
@@ -246,6 +259,9 @@ namespace UnityEngine
             set => SetParent(value);
         }
 
+        public Vector3 TransformVector(Vector3 vector) => vector;
+        public Vector3 InverseTransformPoint(Vector3 point) => point - position;
+
         public void SetParent(Transform value)
         {
             m_parent?.m_children.Remove(this);
@@ -254,7 +270,53 @@ namespace UnityEngine
         }
     }
 
-    public class RectTransform : Transform { }
+    /// <summary>A UI rectangle: its size and anchored position; world corners are its rect around the transform's position.</summary>
+    public class RectTransform : Transform
+    {
+        public enum Axis { Horizontal, Vertical }
+
+        public Vector2 anchorMin { get; set; } = new Vector2(0.5f, 0.5f);
+        public Vector2 anchorMax { get; set; } = new Vector2(0.5f, 0.5f);
+        public Vector2 pivot { get; set; } = new Vector2(0.5f, 0.5f);
+        public Vector2 anchoredPosition { get; set; }
+        public Vector2 sizeDelta { get; set; } = new Vector2(100f, 100f);
+        public Rect rect => new Rect(-pivot.x * sizeDelta.x, -pivot.y * sizeDelta.y, sizeDelta.x, sizeDelta.y);
+
+        public Vector2 offsetMin
+        {
+            get => anchoredPosition - sizeDelta * pivot;
+            set
+            {
+                Vector2 delta = value - offsetMin;
+                sizeDelta -= delta;
+                anchoredPosition += delta * new Vector2(1f - pivot.x, 1f - pivot.y);
+            }
+        }
+
+        public Vector2 offsetMax
+        {
+            get => anchoredPosition + sizeDelta * new Vector2(1f - pivot.x, 1f - pivot.y);
+            set
+            {
+                Vector2 delta = value - offsetMax;
+                sizeDelta += delta;
+                anchoredPosition += delta * pivot;
+            }
+        }
+
+        public void SetSizeWithCurrentAnchors(Axis axis, float size) =>
+            sizeDelta = axis == Axis.Horizontal ? new Vector2(size, sizeDelta.y) : new Vector2(sizeDelta.x, size);
+
+        /// <summary>Bottom left, top left, top right, bottom right.</summary>
+        public void GetWorldCorners(Vector3[] corners)
+        {
+            Rect r = rect;
+            corners[0] = position + new Vector3(r.xMin, r.yMin, 0f);
+            corners[1] = position + new Vector3(r.xMin, r.yMax, 0f);
+            corners[2] = position + new Vector3(r.xMax, r.yMax, 0f);
+            corners[3] = position + new Vector3(r.xMax, r.yMin, 0f);
+        }
+    }
 
     public class Behaviour : Component
     {

@@ -5,6 +5,25 @@ using UnityEngine;
 
 public class Heightmap : MonoBehaviour
 {
+    private static readonly List<Heightmap> Heightmaps = new List<Heightmap>();
+    public Biome m_biome = Biome.Meadows;
+    /// <summary>The side of the square of ground, centred on the object, that the heightmap covers.</summary>
+    public float m_width = 64f;
+
+    private void Awake() => Heightmaps.Add(this);
+
+    /// <summary>The biome of the ground at a point; None where no heightmap covers it.</summary>
+    public static Biome FindBiome(Vector3 point)
+    {
+        foreach (Heightmap heightmap in Heightmaps)
+        {
+            if (!heightmap) continue;
+            Vector3 centre = heightmap.transform.position;
+            if (Math.Abs(point.x - centre.x) <= heightmap.m_width / 2 && Math.Abs(point.z - centre.z) <= heightmap.m_width / 2) return heightmap.m_biome;
+        }
+        return Biome.None;
+    }
+
     [Flags]
     public enum Biome
     {
@@ -15,6 +34,15 @@ public class Heightmap : MonoBehaviour
 
 public class HitData
 {
+    public enum DamageModifier { Normal, Resistant, Weak, Immune, Ignore, VeryResistant, VeryWeak }
+
+    public struct DamageModifiers
+    {
+        public DamageModifier m_poison;
+    }
+
+    public struct DamageModPair { }
+
     public struct DamageTypes
     {
         public float m_damage, m_blunt, m_slash, m_pierce, m_fire;
@@ -67,14 +95,23 @@ public class Character : MonoBehaviour
     public void SetTamed(bool tamed) => m_nview.GetZDO().Set(ZDOVars.s_tamed, tamed);
     public ZDOID GetZDOID() => m_nview != null && m_nview.IsValid() ? m_nview.GetZDO().m_uid : ZDOID.None;
     public float GetHealth() => m_health;
+    public Vector3 GetCenterPoint() => transform.position + new Vector3(0f, 1f, 0f);
 
     /// <summary>A hit is handled by the character's owner.</summary>
     public void Damage(HitData hit) => RPC_Damage(ZNet.GetUID(), hit);
 
     private void RPC_Damage(long sender, HitData hit)
     {
-        if (!m_nview.IsOwner()) return;
+        if (!m_nview.IsOwner() || m_health <= 0f) return;
         m_health -= hit.m_damage.GetTotalDamage();
+        if (m_health <= 0f) OnDeath();
+    }
+
+    /// <summary>Dies: the character's drops fall and the character is gone.</summary>
+    protected virtual void OnDeath()
+    {
+        GetComponent<CharacterDrop>()?.OnDeath();
+        ZNetScene.instance.Destroy(gameObject);
     }
 }
 
@@ -88,12 +125,22 @@ public class Player : Humanoid
 {
     public static Player m_localPlayer;
     public string m_playerName = "";
+    public bool m_noPlacementCost;
+    public Dictionary<string, string> m_customData = new Dictionary<string, string>();
     public HashSet<string> m_knownMaterial = new HashSet<string>();
     public Dictionary<string, int> m_knownStations = new Dictionary<string, int>();
 
     public override bool IsPlayer() => true;
     public string GetPlayerName() => m_playerName;
     public void SetLocalPlayer() => m_localPlayer = this;
+    public bool NoCostCheat() => m_noPlacementCost;
+    public bool IsMaterialKnown(string name) => m_knownMaterial.Contains(name);
+    public void AddKnownItem(ItemDrop.ItemData item) => m_knownMaterial.Add(item.m_shared.m_name);
+
+    /// <summary>The game plays the arrival here; the stand-in has nothing to play.</summary>
+    public void OnSpawned(bool spawnValkyrie) { }
+
+    public void Message(MessageHud.MessageType type, string msg) => MessageHud.instance?.ShowMessage(type, msg);
 
     /// <summary>
     /// Discovery (<paramref name="discover"/>): every material known and the station level seen; crafting: the materials at hand.
@@ -131,7 +178,28 @@ public class CharacterDrop : MonoBehaviour
     }
 
     public List<Drop> m_drops = new List<Drop>();
+    public Vector3 m_spawnOffset;
     private Character m_character;
+
+    /// <summary>Drops what <see cref="GenerateDropList"/> rolls at the character.</summary>
+    public void OnDeath() => DropItems(GenerateDropList(), m_character.GetCenterPoint() + transform.TransformVector(m_spawnOffset));
+
+    /// <summary>Spawns each drop: an item as one stack of its amount, anything else once per unit.</summary>
+    public static List<GameObject> DropItems(List<KeyValuePair<GameObject, int>> drops, Vector3 centerPos)
+    {
+        var spawned = new List<GameObject>();
+        foreach (KeyValuePair<GameObject, int> drop in drops)
+        {
+            bool item = drop.Key.GetComponent<ItemDrop>() != null;
+            for (int i = 0; i < (item ? 1 : drop.Value); i++)
+            {
+                GameObject go = UnityEngine.Object.Instantiate(drop.Key, centerPos, Quaternion.identity);
+                if (item) go.GetComponent<ItemDrop>().m_itemData.m_stack = drop.Value;
+                spawned.Add(go);
+            }
+        }
+        return spawned;
+    }
 
     private void Awake() => m_character = GetComponent<Character>();
 
@@ -154,16 +222,31 @@ public class CharacterDrop : MonoBehaviour
     }
 }
 
+public class Ragdoll : MonoBehaviour
+{
+    private ZNetView m_nview;
+
+    private void Awake() => m_nview = GetComponent<ZNetView>();
+
+    /// <summary>Drops the loot the dead character left in the ragdoll's ZDO ("drops", "drop_hash{i}", "drop_amount{i}").</summary>
+    private void SpawnLoot(Vector3 center)
+    {
+        ZDO zdo = m_nview.GetZDO();
+        var drops = new List<KeyValuePair<GameObject, int>>();
+        for (int i = 0; i < zdo.GetInt("drops"); i++)
+        {
+            GameObject prefab = ZNetScene.instance.GetPrefab(zdo.GetInt("drop_hash" + i));
+            if (prefab != null) drops.Add(new KeyValuePair<GameObject, int>(prefab, zdo.GetInt("drop_amount" + i)));
+        }
+        CharacterDrop.DropItems(drops, center);
+    }
+}
+
 public class BaseAI : MonoBehaviour
 {
     protected Character m_character;
-    protected ZNetView m_nview;
 
-    private void Awake()
-    {
-        m_character = GetComponent<Character>();
-        m_nview = GetComponent<ZNetView>();
-    }
+    private void Awake() => m_character = GetComponent<Character>();
 }
 
 public class EnemyHud : MonoBehaviour

@@ -23,22 +23,88 @@ public class ItemDrop : MonoBehaviour
         public class SharedData
         {
             public string m_name = "";
+            public string m_description = "";
+            public Sprite[] m_icons = new Sprite[0];
             public ItemType m_itemType = ItemType.Material;
-            public string m_setName = "";
+            public int m_maxStackSize = 1;
+            public int m_maxQuality = 1;
+            public float m_weight = 1f;
+            public float m_scaleWeightByQuality;
+            public int m_value;
+            public bool m_teleportable = true;
+            public bool m_questItem;
             public string m_dlc = "";
+            public bool m_useDurability;
+            public float m_maxDurability = 100f;
+            public float m_durabilityPerLevel = 50f;
+            public float m_movementModifier;
+            public float m_eitrRegenModifier;
+            public float m_armor;
+            public float m_armorPerLevel;
+            public float m_blockPower;
+            public float m_blockPowerPerLevel;
+            public float m_deflectionForce;
+            public float m_deflectionForcePerLevel;
+            public float m_timedBlockBonus = 1.5f;
+            public float m_backstabBonus = 1f;
+            public HitData.DamageTypes m_damages;
+            public HitData.DamageTypes m_damagesPerLevel;
+            public List<HitData.DamageModPair> m_damageModifiers = new List<HitData.DamageModPair>();
+            public float m_food;
+            public float m_foodStamina;
+            public float m_foodEitr;
+            public float m_foodRegen;
+            public float m_foodBurnTime;
+            public string m_setName = "";
+            public int m_setSize;
+            public StatusEffect m_setStatusEffect;
+            public StatusEffect m_equipStatusEffect;
+            public StatusEffect m_consumeStatusEffect;
+            public Attack m_attack = new Attack();
+            public Attack m_secondaryAttack = new Attack();
+            public Skills.SkillType m_skillType;
+            public int m_toolTier;
         }
 
         public SharedData m_shared = new SharedData();
         public int m_stack = 1;
+        public int m_quality = 1;
+        public int m_variant;
+        public float m_durability = 100f;
+        public long m_crafterID;
+        public string m_crafterName = "";
+        public Dictionary<string, string> m_customData = new Dictionary<string, string>();
         public GameObject m_dropPrefab;
+
+        /// <summary>A copy of the item with its own custom data; the shared data stays shared.</summary>
+        public ItemData Clone()
+        {
+            var copy = (ItemData)MemberwiseClone();
+            copy.m_customData = new Dictionary<string, string>(m_customData);
+            return copy;
+        }
     }
 
     public ItemData m_itemData = new ItemData();
+    private ZNetView m_nview;
 
     private void Awake()
     {
+        m_nview = GetComponent<ZNetView>();
+        m_itemData = m_itemData.Clone();
         if (m_itemData.m_dropPrefab == null && ObjectDB.instance != null)
             m_itemData.m_dropPrefab = ObjectDB.instance.GetItemPrefab(Utils.GetPrefabName(gameObject));
+    }
+
+    /// <summary>Writes the item's state to its ZDO.</summary>
+    private void Save()
+    {
+        if (m_nview == null || !m_nview.IsValid()) return;
+        ZDO zdo = m_nview.GetZDO();
+        zdo.Set("stack".GetStableHashCode(), m_itemData.m_stack);
+        zdo.Set("quality".GetStableHashCode(), m_itemData.m_quality);
+        zdo.Set("variant".GetStableHashCode(), m_itemData.m_variant);
+        foreach (KeyValuePair<string, string> data in m_itemData.m_customData) zdo.Set(("data_" + data.Key).GetStableHashCode(), data.Value);
     }
 
     /// <summary>The game settles the item's physics here; the stand-in has none.</summary>
@@ -68,6 +134,40 @@ public class Piece : MonoBehaviour
 
     public string m_name = "";
     public bool m_enabled = true;
+    public Requirement[] m_resources = new Requirement[0];
+
+    /// <summary>Drops the resources the piece was built from, where it stands.</summary>
+    public void DropResources()
+    {
+        foreach (Requirement requirement in m_resources)
+        {
+            if (requirement.m_resItem == null || requirement.m_amount <= 0) continue;
+            GameObject drop = Instantiate(requirement.m_resItem.gameObject, transform.position, Quaternion.identity);
+            drop.GetComponent<ItemDrop>().m_itemData.m_stack = requirement.m_amount;
+        }
+    }
+}
+
+public class WearNTear : MonoBehaviour
+{
+    public HitData.DamageModifiers m_damages;
+    public float m_health = 100f;
+}
+
+public class StatusEffect : UnityEngine.Object { }
+
+public class Attack { }
+
+public class Skills
+{
+    public enum SkillType { None = 0 }
+}
+
+public class UITooltip : MonoBehaviour
+{
+    public GameObject m_tooltipPrefab;
+    public string m_topic = "";
+    public string m_text = "";
 }
 
 public class PieceTable : MonoBehaviour
@@ -151,7 +251,17 @@ public class Localization
 
     public static Localization instance => m_instance ??= new Localization();
 
+    private string m_language = "English";
+
     private void AddWord(string key, string value) => m_translations[key] = value;
+
+    /// <summary>Loads a language: the stand-in has no language files, so it starts with no words.</summary>
+    public bool SetupLanguage(string language)
+    {
+        m_language = language;
+        m_translations.Clear();
+        return true;
+    }
 
     /// <summary>Replaces each $token with its word; a token without one stays.</summary>
     public string Localize(string text) =>

@@ -84,6 +84,10 @@ public class ZDO
     public float GetFloat(int hash, float defaultValue = 0) => Get(hash, defaultValue);
     public bool GetBool(int hash, bool defaultValue = false) => Get(hash, defaultValue);
     public string GetString(int hash, string defaultValue = "") => Get(hash, defaultValue);
+    public int GetInt(string name, int defaultValue = 0) => GetInt(name.GetStableHashCode(), defaultValue);
+    public string GetString(string name, string defaultValue = "") => GetString(name.GetStableHashCode(), defaultValue);
+    public void Set(string name, int value) => Set(name.GetStableHashCode(), value);
+    public void Set(string name, string value) => Set(name.GetStableHashCode(), value);
     public void Set(int hash, int value) => _values[hash] = value;
     public void Set(int hash, long value) => _values[hash] = value;
     public void Set(int hash, float value) => _values[hash] = value;

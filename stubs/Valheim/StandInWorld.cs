@@ -37,6 +37,7 @@ public static class StandInWorld
         world.AddComponent<ZNetScene>().m_prefabs.AddRange(prefabs);
         world.AddComponent<ObjectDB>().m_items.AddRange(prefabs.Where(p => p.GetComponent<ItemDrop>() != null));
         world.AddComponent<Achievements>();
+        world.AddComponent<MessageHud>();
         world.AddComponent<Console>();
         world.SetActive(true);
         if (playerName == null) return null;

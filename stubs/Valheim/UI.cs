@@ -51,6 +51,20 @@ public class InventoryGui : MonoBehaviour
     }
 }
 
+public class MessageHud : MonoBehaviour
+{
+    public enum MessageType { TopLeft = 1, Center = 2 }
+
+    public static MessageHud instance;
+    /// <summary>What the HUD has shown, oldest first: "Center: text", "Unlock: topic: description".</summary>
+    public List<string> m_shown = new List<string>();
+
+    private void Awake() => instance = this;
+
+    public void ShowMessage(MessageType type, string text) => m_shown.Add(type + ": " + Localization.instance.Localize(text));
+    public void QueueUnlockMsg(Sprite icon, string topic, string description) => m_shown.Add("Unlock: " + topic + ": " + description);
+}
+
 public class Terminal : MonoBehaviour
 {
     public delegate void ConsoleEvent(ConsoleEventArgs args);
