@@ -238,6 +238,12 @@ public class ZNetScene : MonoBehaviour
         foreach (GameObject prefab in m_prefabs) m_namedPrefabs[prefab.name.GetStableHashCode()] = prefab;
     }
 
+    internal void AddPrefab(GameObject prefab)
+    {
+        m_prefabs.Add(prefab);
+        m_namedPrefabs[prefab.name.GetStableHashCode()] = prefab;
+    }
+
     public GameObject GetPrefab(int hash) => m_namedPrefabs.TryGetValue(hash, out GameObject prefab) ? prefab : null;
     public GameObject GetPrefab(string name) => GetPrefab(name.GetStableHashCode());
     internal void AddInstance(ZDO zdo, ZNetView view) => m_instances[zdo] = view;

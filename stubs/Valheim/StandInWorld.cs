@@ -46,4 +46,12 @@ public static class StandInWorld
         player.SetLocalPlayer();
         return player;
     }
+
+    /// <summary>Registers prefabs in a started world, as the game's own prefabs are: in ZNetScene, and the items in ObjectDB.</summary>
+    public static void AddPrefabs(params GameObject[] prefabs)
+    {
+        foreach (GameObject prefab in prefabs) ZNetScene.instance.AddPrefab(prefab);
+        ObjectDB.instance.m_items.AddRange(prefabs.Where(p => p.GetComponent<ItemDrop>() != null));
+        ObjectDB.instance.UpdateRegisters();
+    }
 }
