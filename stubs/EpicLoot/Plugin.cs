@@ -22,6 +22,7 @@ namespace EpicLoot
             harmony.Patch(AccessTools.Method(typeof(CharacterDrop), "OnDeath"), postfix: new HarmonyMethod(typeof(EpicLoot), nameof(CharacterDeath)));
             harmony.Patch(AccessTools.Method(typeof(Ragdoll), "SpawnLoot"), postfix: new HarmonyMethod(typeof(EpicLoot), nameof(RagdollLoot)));
             harmony.Patch(AccessTools.Method(typeof(Piece), "DropResources"), postfix: new HarmonyMethod(typeof(CraftingV2.EnchantingTableUpgrades), "RefundTable"));
+            MagicItemEffects.Shards.LuckyLoot.Bind(Config, harmony);
         }
 
         private static void CharacterDeath(CharacterDrop __instance, Character ___m_character)

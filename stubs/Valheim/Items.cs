@@ -71,6 +71,7 @@ public class ItemDrop : MonoBehaviour
         public int m_quality = 1;
         public int m_variant;
         public float m_durability = 100f;
+        public bool m_equipped;
         public long m_crafterID;
         public string m_crafterName = "";
         public Dictionary<string, string> m_customData = new Dictionary<string, string>();
