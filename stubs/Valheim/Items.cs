@@ -327,9 +327,14 @@ public class Trader : MonoBehaviour
 public class Container : MonoBehaviour
 {
     private ZNetView m_nview;
-    private readonly Inventory m_inventory = new Inventory();
+    private Inventory m_inventory = new Inventory();
 
-    private void Awake() => m_nview = GetComponent<ZNetView>();
+    /// <summary>Each chest gets its own inventory, as the game's Awake makes one (a copy must not share the prefab's).</summary>
+    private void Awake()
+    {
+        m_nview = GetComponent<ZNetView>();
+        m_inventory = new Inventory();
+    }
 
     public Inventory GetInventory() => m_inventory;
     public bool IsInUse() => m_nview != null && m_nview.IsValid() && m_nview.GetZDO().GetBool(ZDOVars.s_inUse, false);
