@@ -25,11 +25,12 @@ public static class StandInWorld
     }
 
     /// <summary>
-    /// Starts a world as a server: ZNet, ZDOMan, ZoneSystem, ZNetScene and ObjectDB holding <paramref name="prefabs"/>
+    /// Starts a world as a server: the language, ZNet, ZDOMan, ZoneSystem, ZNetScene and ObjectDB holding <paramref name="prefabs"/>
     /// (the item prefabs in ObjectDB), achievements and the console; with <paramref name="playerName"/>, a local player.
     /// </summary>
     public static Player Start(IEnumerable<GameObject> prefabs, string playerName = null, bool dedicated = false)
     {
+        Localization.instance.SetupLanguage("English");
         var world = new GameObject("_NetScene");
         world.SetActive(false);
         world.AddComponent<ZNet>().m_isDedicated = dedicated;

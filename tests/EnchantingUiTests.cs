@@ -1,0 +1,165 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using EpicLoot;
+using EpicLoot.CraftingV2;
+using EpicLoot.Data;
+using EpicLoot.LegendarySystem;
+using EpicLoot_UnityLib;
+using HarmonyLib;
+using TMPro;
+using UnityEngine;
+using UnityEngine.UI;
+using Xunit;
+
+namespace Tests
+{
+    [Collection("World")]
+    public class EnchantingUiTests : IDisposable
+    {
+        private const string Guid = "dordaren.gatedlootunidentified";
+        private const string FireDescription = "   <size=80%><color=#c0c0c0ff>Adds 1-5 fire damage</color></size>";
+        private readonly List<Action> _undo = new List<Action>();
+        private readonly List<GameObject> _objects = new List<GameObject>();
+
+        public EnchantingUiTests()
+        {
+            foreach (string type in new[] { "GluFire", "GluFrost" })
+                MagicItemEffectDefinitions.AllDefinitions[type] = new MagicItemEffectDefinition
+                {
+                    Type = type, DisplayText = type + " +{0}", Description = "Adds {0} " + type.Substring(3).ToLowerInvariant() + " damage",
+                    ValuesPerRarity = { [ItemRarity.Magic] = new MagicItemEffectDefinition.ValueDef { MinValue = 1, MaxValue = 5 } }
+                };
+            _undo.Add(() => { MagicItemEffectDefinitions.AllDefinitions.Remove("GluFire"); MagicItemEffectDefinitions.AllDefinitions.Remove("GluFrost"); });
+        }
+
+        public void Dispose()
+        {
+            Input.SetKey(KeyCode.LeftShift, false);
+            _undo.Reverse<Action>().ToList().ForEach(undo => undo());
+            _objects.ForEach(UnityEngine.Object.Destroy);
+            PlayerLoop.Step();
+        }
+
+        private void Set<T>(string section, string key, T value)
+        {
+            var entry = Host.Setting<T>(Guid, section, key);
+            T old = entry.Value;
+            _undo.Add(() => entry.Value = old);
+            entry.Value = value;
+        }
+
+        private T Tab<T>() where T : Component
+        {
+            var tab = new GameObject(typeof(T).Name, typeof(T)).GetComponent<T>();
+            _objects.Add(tab.gameObject);
+            return tab;
+        }
+
+        private static ItemDrop.ItemData Magic(string setId = "")
+        {
+            var item = new ItemDrop.ItemData { m_shared = { m_name = "$glu_ring", m_itemType = ItemDrop.ItemData.ItemType.Utility } };
+            item.Data().GetOrCreate<MagicItemComponent>("").SetMagicItem(new MagicItem
+                { SetID = setId, Effects = { new MagicItemEffect { EffectType = "GluFire", EffectValue = 3f } } });
+            return item;
+        }
+
+        private AugmentUI AugmentTabShowing(ItemDrop.ItemData item, bool tooltipPrefab = false)
+        {
+            var tab = Tab<AugmentUI>();
+            tab.AvailableItems.SetItems(new List<IListElement> { new InventoryItemListElement { Item = item } });
+            var row = tab.AvailableItems.GetComponentInChildren<MultiSelectItemListElement>();
+            if (tooltipPrefab) row.Tooltip.m_tooltipPrefab = new GameObject("TooltipPrefab");
+            row.SelectQuantity(1, true);
+            PlayerLoop.Step();
+            return tab;
+        }
+
+        [Fact]
+        public void AugmentEffectsShowTheirDescriptionsWhenDetailsAreOn()
+        {
+            ItemDrop.ItemData item = Magic();
+            string Effects() => EnchantingUIController.GetAvailableAugmentEffects(item, 0);
+            Assert.DoesNotContain(FireDescription, Effects());
+            Input.SetKey(KeyCode.LeftShift, true);
+            Assert.Contains("‣ GluFire +1-5\n" + FireDescription, Effects());
+            Input.SetKey(KeyCode.LeftShift, false);
+            Set("AugmentDetails", "Mode", "Always");
+            Assert.Contains(FireDescription, Effects());
+            Set("AugmentDetails", "Mode", "Off");
+            Input.SetKey(KeyCode.LeftAlt, true);
+            Assert.DoesNotContain(FireDescription, Effects());
+            Set("AugmentDetails", "Mode", "Shift");
+            Assert.Contains(FireDescription, Effects());
+            Input.SetKey(KeyCode.LeftAlt, false);
+
+            AugmentUI tab = AugmentTabShowing(item);
+            Assert.DoesNotContain(FireDescription, tab.AvailableEffectsText.text);
+            Input.SetKey(KeyCode.LeftShift, true);
+            PlayerLoop.Step();
+            Assert.Contains(FireDescription, tab.AvailableEffectsText.text);
+        }
+
+        [Fact]
+        public void AugmentSelectorsGetEffectTooltips()
+        {
+            AugmentUI tab = AugmentTabShowing(Magic(), tooltipPrefab: true);
+            Toggle selector = Traverse.Create(tab).Field("_AugmentSelectors").GetValue<List<Toggle>>()[0];
+            UITooltip tooltip = selector.GetComponent<UITooltip>();
+            Assert.Equal("GluFire +3", tooltip.m_topic);
+            Assert.Equal("Adds 3 fire damage", tooltip.m_text);
+            Assert.Equal("TooltipPrefab", tooltip.m_tooltipPrefab.name);
+        }
+
+        [Fact]
+        public void RuneSetModesAreRelabelledAndExplained()
+        {
+            Localization.instance.SetupLanguage("English");
+            Assert.Equal("Legendary Set Etch", Localization.instance.Localize("$mod_epicloot_rune_setetch"));
+            Assert.Equal("Extract Legendary Set Rune", Localization.instance.Localize("$mod_epicloot_rune_setextract_action"));
+            Set("RuneLabels", "SetEtchLabel", "Set Etch");
+            var runes = Tab<RuneUI>();
+            Toggle etch = Traverse.Create(runes).Field("_setEtchButton").GetValue<Toggle>();
+            Assert.Equal("Set Etch", etch.GetComponentInChildren<TMP_Text>(true).text);
+            runes.SelectMode(RuneUI.RuneAction.SetExtract);
+            Assert.EndsWith("\n<color=#c0c0c0ff>" + Host.Setting<string>(Guid, "RuneLabels", "SetExtractHint").Value + "</color>", runes.Warning.text);
+            Assert.Equal(14f * 1.3f, runes.Warning.fontSize, 3);
+            Localization.instance.SetupLanguage("English");
+            Assert.Equal("Set Etch", Localization.instance.Localize("$mod_epicloot_rune_setetch"));
+        }
+
+        [Fact]
+        public void SetModesAppearOnceASetPieceIsFound()
+        {
+            Player player = Player.m_localPlayer;
+            UniqueLegendaryHelper.LegendarySets["GluSet"] = new LegendarySetInfo { ID = "GluSet", Name = "Glu Set" };
+            _undo.Add(() => { UniqueLegendaryHelper.LegendarySets.Remove("GluSet"); player.m_customData.Clear(); player.GetInventory().GetAllItems().Clear(); });
+            player.m_customData.Clear();
+            player.OnSpawned(false);
+            var runes = Tab<RuneUI>();
+            GameObject setEtch = Traverse.Create(runes).Field("_setEtchButton").GetValue<Toggle>().gameObject;
+            Assert.False(setEtch.activeSelf);
+            int shown = MessageHud.instance.m_shown.Count;
+            player.AddKnownItem(Magic("GluSet"));
+            Assert.Equal("GluSet", player.m_customData["dordaren.gatedloot.sets"]);
+            Assert.Equal(new[] { "Unlock: Legendary Set Etch unlocked: You found a piece of a legendary set. Extract and etch set runes at the enchanting table.",
+                "Unlock: Set discovered: Glu Set" }, MessageHud.instance.m_shown.Skip(shown));
+            PlayerLoop.Step();
+            Assert.True(setEtch.activeSelf);
+
+            player.m_customData.Clear();
+            player.GetInventory().AddItem(Magic("GluSet"));
+            player.OnSpawned(false);
+            Assert.Equal("GluSet", player.m_customData["dordaren.gatedloot.sets"]);
+
+            player.m_customData.Clear();
+            player.GetInventory().GetAllItems().Clear();
+            player.OnSpawned(false);
+            PlayerLoop.Step();
+            Assert.False(setEtch.activeSelf);
+            Set("SetDiscovery", "Enabled", false);
+            PlayerLoop.Step();
+            Assert.True(setEtch.activeSelf);
+        }
+    }
+}
