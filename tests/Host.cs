@@ -20,10 +20,19 @@ namespace Tests
         {
             Paths.ConfigPath = Path.Combine(Path.GetTempPath(), "valheim-mods-tests-" + Guid.NewGuid().ToString("N"));
             System.Console.SetOut(new Tee(System.Console.Out));
+            // A server whose ProgressionLoot settings still hold the previous defaults.
+            Directory.CreateDirectory(Paths.ConfigPath);
+            File.WriteAllText(Path.Combine(Paths.ConfigPath, "dordaren.gatedlootunidentified.cfg"), "[ProgressionLoot]\n" +
+                "Unlocks = Epic:defeated_eikthyr:Eikthyr,Legendary:defeated_gdking:gd_king,Mythic:defeated_bonemass:Bonemass,Ancient:defeated_goblinking:GoblinKing\n" +
+                "BossFloors = Eikthyr:Epic:0.10,gd_king:Legendary:0.05,Bonemass:Legendary:0.07,Dragon:Legendary:0.10,GoblinKing:Legendary:0.15,SeekerQueen:Legendary:0.20,Fader:Legendary:0.50\n");
             StandInWorld.Start(Prefabs(), "Tester");
             Chainloader.Start(AppContext.BaseDirectory);
             Terminal.InitTerminal();
+            LoadLog = Log;
         }
+
+        /// <summary>What was logged while the plug-ins loaded.</summary>
+        public static string LoadLog { get; private set; }
 
         private static GameObject[] Prefabs()
         {

@@ -28,9 +28,9 @@ namespace Tests
         [Fact]
         public void EpicLootModsFindEveryEpicLootTarget()
         {
-            Assert.DoesNotContain("[Warning:GatedLootUnidentified]", Host.Log);
+            Assert.DoesNotContain("[Warning:GatedLootUnidentified]", Host.LoadLog);
             foreach (string failure in new[] { "FreezeFix disabled", "Sacrifice list disabled", "Table refund patch failed", "Cost label patch failed", "GetMundaneSetPieces not found" })
-                Assert.DoesNotContain(failure, Host.Log);
+                Assert.DoesNotContain(failure, Host.LoadLog);
         }
     }
 }

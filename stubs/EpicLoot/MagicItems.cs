@@ -84,16 +84,17 @@ namespace EpicLoot
     public class MagicItemComponent : CustomItemData
     {
         internal const string Key = "EpicLoot.MagicItemComponent";
+        private const string ReasonKey = "EpicLoot.ChangeReason";
 
         /// <summary>The change reason that was in force when the magic item was last set.</summary>
-        public string ChangeReason { get; private set; }
+        public string ChangeReason => Item.m_customData.TryGetValue(ReasonKey, out string reason) ? reason : "";
 
         public MagicItem MagicItem => Item.m_customData.TryGetValue(Key, out string text) ? MagicItem.Deserialize(text) : null;
 
         public void SetMagicItem(MagicItem magicItem)
         {
             Item.m_customData[Key] = magicItem.Serialize();
-            ChangeReason = API.CurrentChangeReason;
+            Item.m_customData[ReasonKey] = API.CurrentChangeReason;
         }
     }
 
