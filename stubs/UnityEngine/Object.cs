@@ -1,4 +1,4 @@
-// Stand-in for the Unity engine: objects, game objects, components and their messages (Awake, OnEnable, Update).
+// Stand-in for the Unity engine: objects, game objects, components and their messages (Awake, OnEnable, Update, LateUpdate).
 using System;
 using System.Collections.Generic;
 using System.Reflection;
@@ -356,8 +356,8 @@ namespace UnityEngine
     public sealed class WaitForEndOfFrame { }
 
     /// <summary>
-    /// The host's frame: <see cref="Step"/> advances time, runs Update on active behaviours,
-    /// resumes coroutines (those waiting for the end of the frame last) and removes destroyed objects.
+    /// The host's frame: <see cref="Step"/> advances time, runs Update on active behaviours, resumes coroutines,
+    /// runs LateUpdate, resumes those waiting for the end of the frame and removes destroyed objects.
     /// </summary>
     public static class PlayerLoop
     {
@@ -403,6 +403,10 @@ namespace UnityEngine
             List<Coroutine> resume = _nextFrame;
             _nextFrame = new List<Coroutine>();
             resume.ForEach(Resume);
+            foreach (GameObject go in GameObject.All.ToArray())
+                if (go && go.activeInHierarchy)
+                    foreach (Component c in go.m_components.ToArray())
+                        if (c is MonoBehaviour mb && mb && mb.isActiveAndEnabled) Send(mb, "LateUpdate");
             resume = _endOfFrame;
             _endOfFrame = new List<Coroutine>();
             resume.ForEach(Resume);

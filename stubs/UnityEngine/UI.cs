@@ -110,12 +110,25 @@ namespace UnityEngine.UI
 
     public class InputField : Selectable
     {
+        private bool _activateNextUpdate;
         public string text { get; set; } = "";
         public bool isFocused { get; private set; }
-        public void ActivateInputField() => isFocused = interactable;
-        public void DeactivateInputField() => isFocused = false;
+
+        /// <summary>As in Unity, an active, interactable field takes focus at the next LateUpdate.</summary>
+        public void ActivateInputField()
+        {
+            if (isActiveAndEnabled && interactable) _activateNextUpdate = true;
+        }
+
+        public void DeactivateInputField() => isFocused = _activateNextUpdate = false;
         public override void OnSelect(BaseEventData eventData) => ActivateInputField();
         public override void OnDeselect(BaseEventData eventData) => DeactivateInputField();
+
+        private void LateUpdate()
+        {
+            if (_activateNextUpdate) isFocused = true;
+            _activateNextUpdate = false;
+        }
     }
 }
 
@@ -165,11 +178,24 @@ namespace TMPro
 
     public class TMP_InputField : Selectable
     {
+        private bool _activateNextUpdate;
         public string text { get; set; } = "";
         public bool isFocused { get; private set; }
-        public void ActivateInputField() => isFocused = interactable;
-        public void DeactivateInputField(bool clearSelection = false) => isFocused = false;
+
+        /// <summary>As in Unity, an active, interactable field takes focus at the next LateUpdate.</summary>
+        public void ActivateInputField()
+        {
+            if (isActiveAndEnabled && interactable) _activateNextUpdate = true;
+        }
+
+        public void DeactivateInputField(bool clearSelection = false) => isFocused = _activateNextUpdate = false;
         public override void OnSelect(BaseEventData eventData) => ActivateInputField();
         public override void OnDeselect(BaseEventData eventData) => DeactivateInputField();
+
+        private void LateUpdate()
+        {
+            if (_activateNextUpdate) isFocused = true;
+            _activateNextUpdate = false;
+        }
     }
 }
