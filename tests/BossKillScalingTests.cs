@@ -12,12 +12,10 @@ using ItemType = ItemDrop.ItemData.ItemType;
 namespace Tests
 {
     [Collection("World")]
-    public class BossKillScalingTests : IDisposable
+    public class BossKillScalingTests : WorldTest
     {
         private const string Guid = "dordaren.bosskillscaling";
         private static readonly Dictionary<string, GameObject> Prefabs = Register();
-        private readonly List<Action> _undo = new List<Action>();
-        private readonly List<GameObject> _spawned = new List<GameObject>();
 
         private static Dictionary<string, GameObject> Register()
         {
@@ -39,24 +37,12 @@ namespace Tests
             return prefabs.ToDictionary(p => p.name);
         }
 
-        private void Set<T>(string section, string key, T value, string guid = Guid)
-        {
-            var entry = Host.Setting<T>(guid, section, key);
-            T old = entry.Value;
-            _undo.Add(() => entry.Value = old);
-            entry.Value = value;
-        }
 
-        private void Key(string key)
-        {
-            ZoneSystem.instance.SetGlobalKey(key);
-            _undo.Add(() => ZoneSystem.instance.RemoveGlobalKey(key));
-        }
 
         private Character Spawn(string prefab, float x = 0f, int level = 0, params CharacterDrop.Drop[] drops)
         {
             GameObject go = UnityEngine.Object.Instantiate(Prefabs[prefab], new Vector3(x, 0f, 0f), Quaternion.identity);
-            _spawned.Add(go);
+            Objects.Add(go);
             var character = go.GetComponent<Character>();
             if (level > 0) character.SetLevel(level);
             go.GetComponent<CharacterDrop>().m_drops = drops.ToList();
@@ -69,12 +55,7 @@ namespace Tests
         private static Dictionary<string, int> Drops(Character character) =>
             character.GetComponent<CharacterDrop>().GenerateDropList().ToDictionary(d => d.Key.name, d => d.Value);
 
-        public void Dispose()
-        {
-            _undo.Reverse<Action>().ToList().ForEach(undo => undo());
-            _spawned.ForEach(go => UnityEngine.Object.Destroy(go));
-            PlayerLoop.Step();
-        }
+        public BossKillScalingTests() : base(Guid) { }
 
         private static int Determine(Character boss) =>
             LevelSelection.DetermineLevel(boss, boss.GetComponent<ZNetView>().GetZDO(), null, null, Heightmap.Biome.Meadows, 0, true);
@@ -130,7 +111,7 @@ namespace Tests
         public void DestroyingABossCountsTheKill()
         {
             ZoneSystem.instance.GetGlobalKey("dordaren_bosskills_BksBoss", out string before);
-            _undo.Add(() => ZoneSystem.instance.RemoveGlobalKey("dordaren_bosskills_BksBoss"));
+            Undo.Add(() => ZoneSystem.instance.RemoveGlobalKey("dordaren_bosskills_BksBoss"));
             ZNetScene.instance.Destroy(Spawn("BksBoss").gameObject);
             Assert.True(ZoneSystem.instance.GetGlobalKey("dordaren_bosskills_BksBoss", out string after));
             Assert.Equal(int.Parse(before ?? "0") + 1, int.Parse(after));
@@ -197,11 +178,11 @@ namespace Tests
                 { Effects = { new MagicItemEffect { EffectType = "Lucky", EffectValue = 100f } } });
             Player player = Player.m_localPlayer;
             player.GetInventory().AddItem(charm);
-            _undo.Add(() => player.GetInventory().GetAllItems().Remove(charm));
+            Undo.Add(() => player.GetInventory().GetAllItems().Remove(charm));
             Character boss = Spawn("BksBoss", 0f, 2, Drop("BksTrophy", 1), Drop("BksMat", 3));
             Vector3 home = player.transform.position;
             player.transform.position = boss.transform.position;
-            _undo.Add(() => player.transform.position = home);
+            Undo.Add(() => player.transform.position = home);
             Dictionary<string, int> drops = Drops(boss);
             Assert.Equal(6, drops["BksMat"]);               // Lucky's own doubling
             Assert.Equal(2, drops["BksTrophy"]);            // the bridge
@@ -243,7 +224,7 @@ namespace Tests
         [Fact]
         public void BosskillsCommandListsSetsPreviewsAndExplains()
         {
-            _undo.Add(() => ZoneSystem.instance.RemoveGlobalKey("dordaren_bosskills_BksBoss"));
+            Undo.Add(() => ZoneSystem.instance.RemoveGlobalKey("dordaren_bosskills_BksBoss"));
             string Run(string line)
             {
                 int seen = Console.instance.m_chatBuffer.Count;

@@ -15,14 +15,12 @@ using Xunit;
 namespace Tests
 {
     [Collection("World")]
-    public class EnchantingUiTests : IDisposable
+    public class EnchantingUiTests : WorldTest
     {
         private const string Guid = "dordaren.gatedlootunidentified";
         private const string FireDescription = "   <size=80%><color=#c0c0c0ff>Adds 1-5 fire damage</color></size>";
-        private readonly List<Action> _undo = new List<Action>();
-        private readonly List<GameObject> _objects = new List<GameObject>();
 
-        public EnchantingUiTests()
+        public EnchantingUiTests() : base(Guid)
         {
             foreach (string type in new[] { "GluFire", "GluFrost" })
                 MagicItemEffectDefinitions.AllDefinitions[type] = new MagicItemEffectDefinition
@@ -30,29 +28,20 @@ namespace Tests
                     Type = type, DisplayText = type + " +{0}", Description = "Adds {0} " + type.Substring(3).ToLowerInvariant() + " damage",
                     ValuesPerRarity = { [ItemRarity.Magic] = new MagicItemEffectDefinition.ValueDef { MinValue = 1, MaxValue = 5 } }
                 };
-            _undo.Add(() => { MagicItemEffectDefinitions.AllDefinitions.Remove("GluFire"); MagicItemEffectDefinitions.AllDefinitions.Remove("GluFrost"); });
+            Undo.Add(() => { MagicItemEffectDefinitions.AllDefinitions.Remove("GluFire"); MagicItemEffectDefinitions.AllDefinitions.Remove("GluFrost"); });
         }
 
-        public void Dispose()
+        public override void Dispose()
         {
             Input.SetKey(KeyCode.LeftShift, false);
-            _undo.Reverse<Action>().ToList().ForEach(undo => undo());
-            _objects.ForEach(UnityEngine.Object.Destroy);
-            PlayerLoop.Step();
+            base.Dispose();
         }
 
-        private void Set<T>(string section, string key, T value)
-        {
-            var entry = Host.Setting<T>(Guid, section, key);
-            T old = entry.Value;
-            _undo.Add(() => entry.Value = old);
-            entry.Value = value;
-        }
 
         private T Tab<T>() where T : Component
         {
             var tab = new GameObject(typeof(T).Name, typeof(T)).GetComponent<T>();
-            _objects.Add(tab.gameObject);
+            Objects.Add(tab.gameObject);
             return tab;
         }
 
@@ -133,7 +122,7 @@ namespace Tests
         {
             Player player = Player.m_localPlayer;
             UniqueLegendaryHelper.LegendarySets["GluSet"] = new LegendarySetInfo { ID = "GluSet", Name = "Glu Set" };
-            _undo.Add(() => { UniqueLegendaryHelper.LegendarySets.Remove("GluSet"); player.m_customData.Clear(); player.GetInventory().GetAllItems().Clear(); });
+            Undo.Add(() => { UniqueLegendaryHelper.LegendarySets.Remove("GluSet"); player.m_customData.Clear(); player.GetInventory().GetAllItems().Clear(); });
             player.m_customData.Clear();
             player.OnSpawned(false);
             var runes = Tab<RuneUI>();

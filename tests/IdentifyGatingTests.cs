@@ -15,12 +15,10 @@ using ItemType = ItemDrop.ItemData.ItemType;
 namespace Tests
 {
     [Collection("World")]
-    public class IdentifyGatingTests : IDisposable
+    public class IdentifyGatingTests : WorldTest
     {
         private const string Guid = "dordaren.gatedlootunidentified";
         private const string BossKey = "defeated_gluboss";
-        private readonly List<Action> _undo = new List<Action>();
-        private readonly List<GameObject> _objects = new List<GameObject>();
         private static Player Player => Player.m_localPlayer;
 
         static IdentifyGatingTests()
@@ -34,7 +32,7 @@ namespace Tests
             StandInWorld.AddPrefabs(Item("Bronze", ItemType.Material), Item("GluMeadowSword", ItemType.OneHandedWeapon), Item("GluForestSword", ItemType.OneHandedWeapon));
         }
 
-        public IdentifyGatingTests()
+        public IdentifyGatingTests() : base(Guid)
         {
             GatedItemTypeHelper.BossKeys["GluBoss"] = BossKey;
             GatedItemTypeHelper.BiomesToBossKeys[Heightmap.Biome.BlackForest] = new List<string> { BossKey };
@@ -42,8 +40,8 @@ namespace Tests
             GatedItemTypeHelper.AllItemsWithDetails["GluForestSword"] = new GatedItemDetails { RequiredBosses = { "GluBoss" } };
             var table = new GameObject("GluTable", typeof(EnchantingTable), typeof(EnchantingTableUI));
             table.GetComponent<EnchantingTableUI>().SourceTable = table.GetComponent<EnchantingTable>();
-            _objects.Add(table);
-            _undo.Add(() =>
+            Objects.Add(table);
+            Undo.Add(() =>
             {
                 GatedItemTypeHelper.BossKeys.Remove("GluBoss");
                 GatedItemTypeHelper.BiomesToBossKeys.Remove(Heightmap.Biome.BlackForest);
@@ -55,27 +53,13 @@ namespace Tests
             });
         }
 
-        public void Dispose()
-        {
-            _undo.Reverse<Action>().ToList().ForEach(undo => undo());
-            _objects.ForEach(UnityEngine.Object.Destroy);
-            PlayerLoop.Step();
-        }
-
-        private void Set<T>(string section, string key, T value, string guid = Guid)
-        {
-            var entry = Host.Setting<T>(guid, section, key);
-            T old = entry.Value;
-            _undo.Add(() => entry.Value = old);
-            entry.Value = value;
-        }
 
         /// <summary>A gated sword rolled while its boss lives: EpicLoot drops it unidentified.</summary>
         private ItemDrop.ItemData Unidentified(int stack = 1)
         {
             var table = new LootTable { Loot = new[] { new LootDrop { Item = "GluForestSword", Rarity = new float[] { 0, 1, 0, 0, 0, 0 } } } };
             GameObject drop = LootRoller.RollLootTableAndSpawnObjects(new List<LootTable> { table }, 1, "GluTest", Vector3.zero, false).Single();
-            _objects.Add(drop);
+            Objects.Add(drop);
             ItemDrop.ItemData item = drop.GetComponent<ItemDrop>().m_itemData;
             Assert.True(item.IsUnidentified());
             item.m_stack = stack;
@@ -98,7 +82,7 @@ namespace Tests
         private SacrificeUI IdentifyTab(ItemDrop.ItemData item)
         {
             var ui = new GameObject("GluSacrifice", typeof(SacrificeUI)).GetComponent<SacrificeUI>();
-            _objects.Add(ui.gameObject);
+            Objects.Add(ui.gameObject);
             Traverse.Create(ui).Field("_sacrificeMode").SetValue(1);
             ui.AvailableItems.SetItems(new List<IListElement> { new InventoryItemListElement { Item = item } });
             return ui;
@@ -202,7 +186,7 @@ namespace Tests
             Assert.NotNull(preview[0].Item.m_shared.m_icons.Single());
             Assert.Equal("$gluforestsword", ObjectDB.instance.GetItemPrefab("GluForestSword").GetComponent<ItemDrop>().m_itemData.m_shared.m_name);
             Player.AddKnownItem(ObjectDB.instance.GetItemPrefab("GluForestSword").GetComponent<ItemDrop>().m_itemData);
-            _undo.Add(() => Player.m_knownMaterial.Remove("$gluforestsword"));
+            Undo.Add(() => Player.m_knownMaterial.Remove("$gluforestsword"));
             Assert.Contains(EnchantingUIController.GetPotentialItemRollsByCategory(new List<ItemDrop.ItemData> { item }, "Default"),
                 row => row.Item.m_shared.m_name == "$gluforestsword");
         }

@@ -10,11 +10,9 @@ using Xunit;
 namespace Tests
 {
     [Collection("World")]
-    public class ProgressionLootTests : IDisposable
+    public class ProgressionLootTests : WorldTest
     {
         private const string Guid = "dordaren.gatedlootunidentified";
-        private readonly List<Action> _undo = new List<Action>();
-        private readonly List<GameObject> _objects = new List<GameObject>();
 
         static ProgressionLootTests()
         {
@@ -26,7 +24,7 @@ namespace Tests
                 StandInWorld.NewPrefab("GluRagdoll", typeof(ZNetView), typeof(Ragdoll)));
         }
 
-        public ProgressionLootTests()
+        public ProgressionLootTests() : base(Guid)
         {
             List<LootTable> Tables(string name) => new List<LootTable>
             {
@@ -35,30 +33,16 @@ namespace Tests
             };
             LootRoller.LootTables["GluCreature"] = Tables("GluCreature");
             LootRoller.LootTables["GluBoss"] = Tables("GluBoss");
-            _undo.Add(() => { LootRoller.LootTables.Remove("GluCreature"); LootRoller.LootTables.Remove("GluBoss"); });
+            Undo.Add(() => { LootRoller.LootTables.Remove("GluCreature"); LootRoller.LootTables.Remove("GluBoss"); });
         }
 
-        public void Dispose()
+        public override void Dispose()
         {
-            _undo.Reverse<Action>().ToList().ForEach(undo => undo());
-            _objects.ForEach(UnityEngine.Object.Destroy);
             UnityEngine.Object.FindObjectsOfType<ItemDrop>(false).ToList().ForEach(d => UnityEngine.Object.Destroy(d.gameObject));
-            PlayerLoop.Step();
+            base.Dispose();
         }
 
-        private void Set<T>(string section, string key, T value)
-        {
-            var entry = Host.Setting<T>(Guid, section, key);
-            T old = entry.Value;
-            _undo.Add(() => entry.Value = old);
-            entry.Value = value;
-        }
 
-        private void Key(string key)
-        {
-            ZoneSystem.instance.SetGlobalKey(key);
-            _undo.Add(() => ZoneSystem.instance.RemoveGlobalKey(key));
-        }
 
         /// <summary>Kills a fresh creature and returns what dropped: item name and, for magic items, rarity.</summary>
         private List<string> Kill(string prefab, int level = 1, Vector3 position = default)
@@ -82,7 +66,7 @@ namespace Tests
 
             var before = new HashSet<ItemDrop>(UnityEngine.Object.FindObjectsOfType<ItemDrop>(false));
             GameObject ragdoll = UnityEngine.Object.Instantiate(ZNetScene.instance.GetPrefab("GluRagdoll"));
-            _objects.Add(ragdoll);
+            Objects.Add(ragdoll);
             ragdoll.GetComponent<ZNetView>().GetZDO().Set("characterName", "GluCreature");
             AccessTools.Method(typeof(Ragdoll), "SpawnLoot").Invoke(ragdoll.GetComponent<Ragdoll>(), new object[] { Vector3.zero });
             Assert.Equal(new[] { "GluMat", "SwordIron:Magic" }, Dropped(before));
@@ -100,7 +84,7 @@ namespace Tests
         public void KillInABiomeWithAFloorYieldsEquipmentOfTheFloorsRarity()
         {
             var ground = new GameObject("Ground", typeof(Heightmap)).GetComponent<Heightmap>();
-            _objects.Add(ground.gameObject);
+            Objects.Add(ground.gameObject);
             ground.transform.position = new Vector3(1000f, 0f, 1000f);
             ground.m_biome = Heightmap.Biome.Swamp;
             Set("ProgressionLoot", "Baseline", "Magic:100");    // every kill rolls Magic, below the floor
@@ -141,9 +125,9 @@ namespace Tests
             var generated = new List<ItemDrop.ItemData>();
             Action<ItemDrop.ItemData> count = generated.Add;
             API.LootGenerated += count;
-            _undo.Add(() => API.LootGenerated -= count);
+            Undo.Add(() => API.LootGenerated -= count);
             GameObject boss = UnityEngine.Object.Instantiate(ZNetScene.instance.GetPrefab("GluBoss"));
-            _objects.Add(boss);
+            Objects.Add(boss);
             var drop = boss.GetComponent<CharacterDrop>();
             CharacterDrop.Drop Drop(string prefab) => new CharacterDrop.Drop { m_prefab = ObjectDB.instance.GetItemPrefab(prefab), m_amountMin = 2, m_amountMax = 2, m_levelMultiplier = false };
             drop.m_drops = new List<CharacterDrop.Drop> { Drop("SwordIron"), Drop("GluMat") };
@@ -162,7 +146,7 @@ namespace Tests
             Assert.Equal(2, drop.GenerateDropList().Count);
             Set("BossUniqueRarity", "IgnorePrefabs", "");
             API.LootGenerated += Fail;
-            _undo.Add(() => { API.LootGenerated -= Fail; Traverse.Create(AccessTools.TypeByName("GatedLootUnidentified.BossUniqueRarity")).Field("ready").SetValue(true); });
+            Undo.Add(() => { API.LootGenerated -= Fail; Traverse.Create(AccessTools.TypeByName("GatedLootUnidentified.BossUniqueRarity")).Field("ready").SetValue(true); });
             int spawned = Dropped(before).Count;
             Assert.Equal(new[] { 2, 2 }, drop.GenerateDropList().Select(d => d.Value));
             PlayerLoop.Step();
