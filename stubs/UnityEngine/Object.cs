@@ -44,9 +44,10 @@ namespace UnityEngine
 
         public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation) where T : Object
         {
-            T copy = Instantiate(original, null);
-            (copy as GameObject ?? (copy as Component)?.gameObject).transform.position = position;
-            return copy;
+            GameObject source = original as GameObject ?? ((Component)(Object)original).gameObject;
+            GameObject copy = GameObject.Copy(source, null, position);
+            if (original is GameObject) return (T)(Object)copy;
+            return (T)(Object)copy.m_components[source.m_components.IndexOf((Component)(Object)original)];
         }
 
         public static T Instantiate<T>(T original, Transform parent, bool worldPositionStays) where T : Object => Instantiate(original, parent);
@@ -184,7 +185,7 @@ namespace UnityEngine
         }
 
         /// <summary>Copies a hierarchy with its components, pointing references inside it at the copies.</summary>
-        internal static GameObject Copy(GameObject source, Transform parent)
+        internal static GameObject Copy(GameObject source, Transform parent, Vector3? position = null)
         {
             var map = new Dictionary<Object, Object>();
             var copies = new List<GameObject>();
@@ -214,6 +215,7 @@ namespace UnityEngine
             root.name = source.name + "(Clone)";
             root.transform.m_parent = null;
             if (parent != null) root.transform.SetParent(parent);
+            if (position.HasValue) root.transform.position = position.Value;
             if (root.activeInHierarchy) Wake(root);
             return root;
         }

@@ -101,6 +101,8 @@ public class ZDOMan
     private readonly Dictionary<ZDOID, ZDO> _objects = new Dictionary<ZDOID, ZDO>();
     private uint _nextId = 1;
     private int _sent, _received;
+    private int _sending, _receiving;
+    private float _statTimer;
 
     public ZDOMan() => instance = this;
 
@@ -114,7 +116,23 @@ public class ZDOMan
         zdo.SetPrefab(prefabHashIn);
         zdo.SetOwner(ZNet.GetUID());
         _objects[uid] = zdo;
+        if (uid.UserID == ZNet.GetUID()) _sending += ZNet.instance.GetPeers().Count;
+        else _receiving++;
         return zdo;
+    }
+
+    /// <summary>
+    /// Rolls the traffic counts over each second: a ZDO the server makes goes to every peer, a ZDO made under
+    /// a peer's id came from that peer.
+    /// </summary>
+    public void Update(float dt)
+    {
+        _statTimer += dt;
+        if (_statTimer < 1f) return;
+        _statTimer = 0f;
+        _sent = _sending;
+        _received = _receiving;
+        _sending = _receiving = 0;
     }
 
     public ZDO GetZDO(ZDOID id) => _objects.TryGetValue(id, out ZDO zdo) ? zdo : null;
@@ -169,7 +187,14 @@ public class ZSteamSocket : ISocket
         inByteSec = status.m_flInBytesPerSec;
     }
 
-    public int GetSendQueueSize() => 0;
+    /// <summary>The bytes the connection has not yet sent or had acknowledged.</summary>
+    public int GetSendQueueSize()
+    {
+        var status = default(Steamworks.SteamNetConnectionRealTimeStatus_t);
+        var lanes = default(Steamworks.SteamNetConnectionRealTimeLaneStatus_t);
+        if (Steamworks.SteamGameServerNetworkingSockets.GetConnectionRealTimeStatus(m_con, ref status, 0, ref lanes) != Steamworks.EResult.k_EResultOK) return 0;
+        return status.m_cbPendingUnreliable + status.m_cbPendingReliable + status.m_cbSentUnackedReliable;
+    }
     public string GetHostName() => m_con.m_HSteamNetConnection.ToString();
 }
 
@@ -194,6 +219,8 @@ public class ZNet : MonoBehaviour
         instance = this;
         new ZDOMan();
     }
+
+    private void Update() => ZDOMan.instance.Update(Time.unscaledDeltaTime);
 
     public static long GetUID() => _uid;
     public bool IsServer() => true;

@@ -19,6 +19,9 @@ namespace Steamworks
         public float m_flConnectionQualityRemote;
         public float m_flOutBytesPerSec;
         public float m_flInBytesPerSec;
+        public int m_cbPendingUnreliable;
+        public int m_cbPendingReliable;
+        public int m_cbSentUnackedReliable;
     }
 
     public struct SteamNetConnectionRealTimeLaneStatus_t { }
