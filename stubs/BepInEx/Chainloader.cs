@@ -16,12 +16,12 @@ namespace BepInEx.Bootstrap
 
         public static Dictionary<string, PluginInfo> PluginInfos { get; } = new Dictionary<string, PluginInfo>();
 
-        public static GameObject ManagerObject { get; private set; }
+        private static GameObject _manager;
 
         /// <summary>Loads every plug-in found in the DLLs of <paramref name="pluginFolder"/>.</summary>
         public static void Start(string pluginFolder)
         {
-            var found = new Dictionary<string, (Type Type, BepInPlugin Metadata, string Location)>();
+            var found = new Dictionary<string, (Type Type, BepInPlugin Metadata)>();
             foreach (string file in Directory.GetFiles(pluginFolder, "*.dll").OrderBy(f => f, StringComparer.Ordinal))
             {
                 Type[] types;
@@ -32,17 +32,17 @@ namespace BepInEx.Bootstrap
                 {
                     var metadata = type.GetCustomAttribute<BepInPlugin>();
                     if (metadata != null && !type.IsAbstract && typeof(BaseUnityPlugin).IsAssignableFrom(type))
-                        found[metadata.GUID] = (type, metadata, file);
+                        found[metadata.GUID] = (type, metadata);
                 }
             }
             Log.LogMessage(found.Count + " plugins to load");
-            ManagerObject ??= new GameObject("BepInEx_Manager");
+            _manager ??= new GameObject("BepInEx_Manager");
             var visiting = new HashSet<string>();
             foreach (string guid in found.Keys.OrderBy(g => g, StringComparer.Ordinal)) Load(guid, found, visiting);
             Log.LogMessage("Chainloader startup complete");
         }
 
-        private static bool Load(string guid, Dictionary<string, (Type Type, BepInPlugin Metadata, string Location)> found, HashSet<string> visiting)
+        private static bool Load(string guid, Dictionary<string, (Type Type, BepInPlugin Metadata)> found, HashSet<string> visiting)
         {
             if (PluginInfos.ContainsKey(guid)) return true;
             if (!found.TryGetValue(guid, out var plugin) || !visiting.Add(guid)) return false;
@@ -57,9 +57,9 @@ namespace BepInEx.Bootstrap
                 }
             }
             Log.LogInfo("Loading [" + plugin.Metadata.Name + " " + plugin.Metadata.Version + "]");
-            var info = new PluginInfo { Metadata = plugin.Metadata, Location = plugin.Location };
+            var info = new PluginInfo { Metadata = plugin.Metadata };
             PluginInfos[guid] = info;
-            info.Instance = (BaseUnityPlugin)ManagerObject.AddComponent(plugin.Type);
+            info.Instance = (BaseUnityPlugin)_manager.AddComponent(plugin.Type);
             return true;
         }
     }

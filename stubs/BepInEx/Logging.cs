@@ -25,9 +25,4 @@ namespace BepInEx.Logging
         public void LogInfo(object data) => Log(LogLevel.Info, data);
         public void LogDebug(object data) => Log(LogLevel.Debug, data);
     }
-
-    public static class Logger
-    {
-        public static ManualLogSource CreateLogSource(string sourceName) => new ManualLogSource(sourceName);
-    }
 }

@@ -251,9 +251,6 @@ namespace UnityEngine
         internal Transform m_parent;
         internal List<Transform> m_children = new List<Transform>();
         public Vector3 position { get; set; }
-        public Quaternion rotation { get; set; } = Quaternion.identity;
-        public int childCount => m_children.Count;
-        public Transform GetChild(int index) => m_children[index];
 
         public Transform parent
         {
