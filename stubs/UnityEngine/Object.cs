@@ -42,19 +42,17 @@ namespace UnityEngine
 
         public static T Instantiate<T>(T original) where T : Object => Instantiate(original, null);
 
-        public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation) where T : Object
-        {
-            T copy = Instantiate(original, null);
-            (copy as GameObject ?? (copy as Component)?.gameObject).transform.position = position;
-            return copy;
-        }
+        /// <summary>Copies <paramref name="original"/> placed at <paramref name="position"/> before its components wake.</summary>
+        public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation) where T : Object => Instantiate(original, null, position);
 
         public static T Instantiate<T>(T original, Transform parent, bool worldPositionStays) where T : Object => Instantiate(original, parent);
 
-        public static T Instantiate<T>(T original, Transform parent) where T : Object
+        public static T Instantiate<T>(T original, Transform parent) where T : Object => Instantiate(original, parent, (Vector3?)null);
+
+        private static T Instantiate<T>(T original, Transform parent, Vector3? position) where T : Object
         {
             GameObject source = original as GameObject ?? ((Component)(Object)original).gameObject;
-            GameObject copy = GameObject.Copy(source, parent);
+            GameObject copy = GameObject.Copy(source, parent, position);
             if (original is GameObject) return (T)(Object)copy;
             return (T)(Object)copy.m_components[source.m_components.IndexOf((Component)(Object)original)];
         }
@@ -184,7 +182,7 @@ namespace UnityEngine
         }
 
         /// <summary>Copies a hierarchy with its components, pointing references inside it at the copies.</summary>
-        internal static GameObject Copy(GameObject source, Transform parent)
+        internal static GameObject Copy(GameObject source, Transform parent, Vector3? position = null)
         {
             var map = new Dictionary<Object, Object>();
             var copies = new List<GameObject>();
@@ -214,6 +212,7 @@ namespace UnityEngine
             root.name = source.name + "(Clone)";
             root.transform.m_parent = null;
             if (parent != null) root.transform.SetParent(parent);
+            if (position.HasValue) root.transform.position = position.Value;
             if (root.activeInHierarchy) Wake(root);
             return root;
         }

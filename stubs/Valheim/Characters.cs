@@ -144,10 +144,13 @@ public class Player : Humanoid
 
     /// <summary>
     /// Discovery (<paramref name="discover"/>): every material known and the station level seen; crafting: the materials at hand.
+    /// Either way the item's DLC, if it has one, must be installed.
     /// </summary>
     public bool HaveRequirements(Recipe recipe, bool discover, int qualityLevel, int amount = 1)
     {
         if (discover && recipe.m_craftingStation != null && !KnowStationLevel(recipe.m_craftingStation.m_name, recipe.m_minStationLevel)) return false;
+        string dlc = recipe.m_item.m_itemData.m_shared.m_dlc;
+        if (dlc.Length > 0 && !DLCMan.instance.IsDLCInstalled(dlc)) return false;
         return HaveRequirementItems(recipe, discover, qualityLevel, amount);
     }
 
@@ -245,8 +248,16 @@ public class Ragdoll : MonoBehaviour
 public class BaseAI : MonoBehaviour
 {
     protected Character m_character;
+    protected ZNetView m_nview;
 
-    private void Awake() => m_character = GetComponent<Character>();
+    /// <summary>A creature this peer owns with no spawn time yet (a new one) gets it here; spawners set it again after.</summary>
+    private void Awake()
+    {
+        m_character = GetComponent<Character>();
+        m_nview = GetComponent<ZNetView>();
+        if (m_nview != null && m_nview.IsOwner() && m_nview.GetZDO().GetLong(ZDOVars.s_spawnTime, 0L) == 0L)
+            m_nview.GetZDO().Set(ZDOVars.s_spawnTime, ZNet.instance.GetTime().Ticks);
+    }
 }
 
 public class EnemyHud : MonoBehaviour
