@@ -42,20 +42,17 @@ namespace UnityEngine
 
         public static T Instantiate<T>(T original) where T : Object => Instantiate(original, null);
 
-        public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation) where T : Object
-        {
-            GameObject source = original as GameObject ?? ((Component)(Object)original).gameObject;
-            GameObject copy = GameObject.Copy(source, null, position);
-            if (original is GameObject) return (T)(Object)copy;
-            return (T)(Object)copy.m_components[source.m_components.IndexOf((Component)(Object)original)];
-        }
+        /// <summary>Copies <paramref name="original"/> placed at <paramref name="position"/> before its components wake.</summary>
+        public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation) where T : Object => Instantiate(original, null, position);
 
         public static T Instantiate<T>(T original, Transform parent, bool worldPositionStays) where T : Object => Instantiate(original, parent);
 
-        public static T Instantiate<T>(T original, Transform parent) where T : Object
+        public static T Instantiate<T>(T original, Transform parent) where T : Object => Instantiate(original, parent, (Vector3?)null);
+
+        private static T Instantiate<T>(T original, Transform parent, Vector3? position) where T : Object
         {
             GameObject source = original as GameObject ?? ((Component)(Object)original).gameObject;
-            GameObject copy = GameObject.Copy(source, parent);
+            GameObject copy = GameObject.Copy(source, parent, position);
             if (original is GameObject) return (T)(Object)copy;
             return (T)(Object)copy.m_components[source.m_components.IndexOf((Component)(Object)original)];
         }
