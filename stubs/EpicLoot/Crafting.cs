@@ -1,5 +1,5 @@
 // Stand-in for the EpicLoot mod: the enchanting table (its features and upgrade levels), the actions of its
-// tabs and their costs, and the local player's inventory as EpicLoot reads it.
+// tabs and their costs, and the local player's inventory as EpicLoot reads it (with what other mods add to it).
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -37,6 +37,9 @@ namespace EpicLoot.CraftingV2
 
         private static List<ItemDrop.ItemData> Items => Player.m_localPlayer?.GetInventory().GetAllItems() ?? new List<ItemDrop.ItemData>();
 
+        /// <summary>The items the table can work on: the local player's; AzuCraftyBoxes adds those of nearby chests.</summary>
+        public List<ItemDrop.ItemData> GetAllItems() => Items.ToList();
+
         public int CountItem(string name) => Items.Where(i => i.m_shared.m_name == name).Sum(i => i.m_stack);
 
         public void RemoveItem(string name, int amount)
@@ -61,10 +64,11 @@ namespace EpicLoot.CraftingV2
     {
         private readonly Dictionary<EnchantingFeature, int> _levels = new Dictionary<EnchantingFeature, int>();
 
-        /// <summary>The level every table starts with: Sacrifice is open from the start.</summary>
-        public static int GetDefaultFeatureLevel(EnchantingFeature feature) => feature == EnchantingFeature.Sacrifice ? 1 : 0;
+        /// <summary>The level EpicLoot stores for a new table's feature, counting from 0 = unlocked: Sacrifice is open from the start, the rest are locked (-1).</summary>
+        public static int GetDefaultFeatureLevel(EnchantingFeature feature) => feature == EnchantingFeature.Sacrifice ? 0 : -1;
 
-        public int GetFeatureLevel(EnchantingFeature feature) => _levels.TryGetValue(feature, out int level) ? level : GetDefaultFeatureLevel(feature);
+        /// <summary>The feature's level as the table shows it, its unlock being level 1: a new table's Sacrifice is at level 1, for free.</summary>
+        public int GetFeatureLevel(EnchantingFeature feature) => _levels.TryGetValue(feature, out int level) ? level : GetDefaultFeatureLevel(feature) + 1;
         public void SetFeatureLevel(EnchantingFeature feature, int level) => _levels[feature] = level;
 
         /// <summary>The feature's values at the table's level (for Sacrifice, the identify cost reduction in percent).</summary>
@@ -106,7 +110,7 @@ namespace EpicLoot.CraftingV2
         /// <summary>What each table action costs per item ("Enchant", "Augment", "Disenchant", "Identify"): item prefab and amount.</summary>
         public static readonly Dictionary<string, Dictionary<string, int>> Costs = new Dictionary<string, Dictionary<string, int>>();
 
-        private static List<ItemDrop.ItemData> Inventory => Player.m_localPlayer?.GetInventory().GetAllItems() ?? new List<ItemDrop.ItemData>();
+        private static List<ItemDrop.ItemData> Inventory => InventoryManagement.Instance.GetAllItems();
 
         internal static List<InventoryItemListElement> Rows(Dictionary<string, int> cost, float multiplier)
         {
