@@ -167,12 +167,16 @@ namespace Tests
         {
             Container theirs = ChestAt(4f, 77L), open = ChestAt(5f, Me);
             open.SetInUse(true);
+            var query = (Func<Player, float, List<Container>>)Delegate.CreateDelegate(typeof(Func<Player, float, List<Container>>),
+                typeof(Boxes).GetMethod("GetNearbyContainers").MakeGenericMethod(typeof(Player)));   // as AzuCraftyBoxes calls it
             Assert.False(Boxes.OpenedBySomeoneElse(theirs));
-            Assert.Contains(theirs, Boxes.GetNearbyContainers(Player, 10f));
+            Assert.Contains(theirs, query(Player, 10f));
+            Assert.Contains(open, query(Player, 10f));
             Assert.True(open.IsInUse());
             Set("ChestVisibility", "IncludeChestsInUse", false);
             Assert.True(Boxes.OpenedBySomeoneElse(theirs));
-            Assert.DoesNotContain(theirs, Boxes.GetNearbyContainers(Player, 10f));
+            Assert.DoesNotContain(theirs, query(Player, 10f));
+            Assert.DoesNotContain(open, query(Player, 10f));
         }
 
         [Fact]

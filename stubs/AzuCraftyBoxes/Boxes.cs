@@ -1,5 +1,6 @@
 // Stand-in for the AzuCraftyBoxes mod: how it finds the chests near a player, and how it takes the items
 // EpicLoot's enchanting table uses out of them.
+using System;
 using System.Collections.Generic;
 using System.Linq;
 using AzuCraftyBoxes.Util.Functions;
@@ -20,10 +21,18 @@ namespace AzuCraftyBoxes.Util.Functions
         public static List<Container> GetNearbyContainers<T>(T gameObject, float rangeToUse) where T : Component =>
             QueryFrame.Get(gameObject, rangeToUse);
 
+        /// <summary>
+        /// AzuCraftyBoxes' own call of GetNearbyContainers, bound to the closed method: this runtime shares one body among
+        /// reference-type instantiations, and only a call bound to the closed method reaches a Harmony patch on it.
+        /// </summary>
+        internal static List<Container> Nearby(Player player, float range) =>
+            ((Func<Player, float, List<Container>>)Delegate.CreateDelegate(typeof(Func<Player, float, List<Container>>),
+                typeof(Boxes).GetMethod(nameof(GetNearbyContainers)).MakeGenericMethod(typeof(Player))))(player, range);
+
         internal static class QueryFrame
         {
             public static List<Container> Get<T>(T origin, float range) where T : Component =>
-                Object.FindObjectsByType<Container>(FindObjectsSortMode.None)
+                UnityEngine.Object.FindObjectsByType<Container>(FindObjectsSortMode.None)
                     .Where(c => Vector3.Distance(c.transform.position, origin.transform.position) <= range && !c.IsInUse() && !OpenedBySomeoneElse(c)).ToList();
         }
     }
@@ -34,7 +43,7 @@ namespace AzuCraftyBoxes.Compatibility
     public static class EpicLootCompat
     {
         private static List<Container> Nearby() => Player.m_localPlayer == null ? new List<Container>()
-            : Boxes.GetNearbyContainers(Player.m_localPlayer, AzuCraftyBoxesPlugin.mRange.Value);
+            : Boxes.Nearby(Player.m_localPlayer, AzuCraftyBoxesPlugin.mRange.Value);
 
         /// <summary>Takes <paramref name="amount"/> of the item out of the nearby chests: that very item, else one of the same name, quality and variant.</summary>
         public static void RemoveExactItem(ItemDrop.ItemData item, int amount)

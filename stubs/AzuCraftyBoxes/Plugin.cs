@@ -32,7 +32,7 @@ namespace AzuCraftyBoxes
         private static void AddChestItems(List<ItemDrop.ItemData> __result)
         {
             if (Player.m_localPlayer == null) return;
-            foreach (Container container in Boxes.GetNearbyContainers(Player.m_localPlayer, mRange.Value)) __result.AddRange(container.GetInventory().GetAllItems());
+            foreach (Container container in Boxes.Nearby(Player.m_localPlayer, mRange.Value)) __result.AddRange(container.GetInventory().GetAllItems());
         }
 
         /// <summary>A cost row's amount gets the count that nearby chests hold, as "+N".</summary>
@@ -40,7 +40,7 @@ namespace AzuCraftyBoxes
         {
             if (!__instance.ReadOnly || Player.m_localPlayer == null) return;
             string name = ____item.GetItem().m_shared.m_name;
-            int inChests = Boxes.GetNearbyContainers(Player.m_localPlayer, mRange.Value).Sum(c => c.GetInventory().CountItems(name));
+            int inChests = Boxes.Nearby(Player.m_localPlayer, mRange.Value).Sum(c => c.GetInventory().CountItems(name));
             TMP_Text text = __instance.ItemTotalQuantity;
             if (inChests > 0) text.text = "<nobr>" + text.text + " <color=#9BDB9B>+" + inChests + "</color></nobr>";
         }
