@@ -152,7 +152,7 @@ namespace Tests
             Assert.Equal(2, EnchantingUIController.GetSacrificeItems().Count);
             only.isOn = true;
             PlayerLoop.Step();
-            Assert.Contains("InventoryOnly = True", File.ReadAllText(Path.Combine(BepInEx.Paths.ConfigPath, Guid + ".cfg")));
+            Assert.Contains("InventoryOnly = true", File.ReadAllText(Path.Combine(BepInEx.Paths.ConfigPath, Guid + ".cfg")));
             Assert.Single(ui.AvailableItems.GetComponentsInChildren<MultiSelectItemListElement>());
             Assert.Same(mine, EnchantingUIController.GetSacrificeItems().Single().Item);
             Assert.Same(unknown, EnchantingUIController.GetUnidentifiedItems().Single().Item);

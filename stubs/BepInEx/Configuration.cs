@@ -71,7 +71,7 @@ namespace BepInEx.Configuration
         public abstract object BoxedValue { get; set; }
         public abstract Type SettingType { get; }
 
-        internal string Serialize() => Convert.ToString(BoxedValue, CultureInfo.InvariantCulture);
+        internal static string Serialize(object value) => value is bool flag ? (flag ? "true" : "false") : Convert.ToString(value, CultureInfo.InvariantCulture);
 
         internal void Parse(string text)
         {
@@ -161,8 +161,8 @@ namespace BepInEx.Configuration
                     text.AppendLine();
                     text.AppendLine("## " + entry.Description.Description.Replace("\n", "\n## "));
                     text.AppendLine("# Setting type: " + entry.SettingType.Name);
-                    text.AppendLine("# Default value: " + Convert.ToString(entry.DefaultValue, CultureInfo.InvariantCulture));
-                    text.AppendLine(entry.Key + " = " + entry.Serialize());
+                    text.AppendLine("# Default value: " + ConfigEntryBase.Serialize(entry.DefaultValue));
+                    text.AppendLine(entry.Key + " = " + ConfigEntryBase.Serialize(entry.BoxedValue));
                 }
             }
             Directory.CreateDirectory(Path.GetDirectoryName(ConfigFilePath));
