@@ -20,11 +20,9 @@ using Obj = UnityEngine.Object;
 namespace Tests
 {
     [Collection("World")]
-    public class EnchantTableChestFixTests : IDisposable
+    public class EnchantTableChestFixTests : WorldTest
     {
         private const string Guid = "dordaren.enchanttablechestfix";
-        private readonly List<Action> _undo = new List<Action>();
-        private readonly List<GameObject> _objects = new List<GameObject>();
         private static readonly GameObject Table, Chest;
         private static Player Player => Player.m_localPlayer;
         private static long Me => ZNet.GetUID();
@@ -46,27 +44,12 @@ namespace Tests
                 Item("EtcfHelm", ItemType.Helmet, "etcfset"), Item("EtcfMail", ItemType.Chest, "etcfset"));
         }
 
-        public EnchantTableChestFixTests() => _undo.Add(() => Player.GetInventory().GetAllItems().Clear());
-
-        public void Dispose()
-        {
-            _undo.Reverse<Action>().ToList().ForEach(undo => undo());
-            _objects.ForEach(Obj.Destroy);
-            PlayerLoop.Step();
-        }
-
-        private void Set<T>(string section, string key, T value)
-        {
-            var entry = Host.Setting<T>(Guid, section, key);
-            T old = entry.Value;
-            _undo.Add(() => entry.Value = old);
-            entry.Value = value;
-        }
+        public EnchantTableChestFixTests() : base(Guid) => Undo.Add(() => Player.GetInventory().GetAllItems().Clear());
 
         private void Cost<TKey>(Dictionary<TKey, Dictionary<string, int>> table, TKey key, int dust)
         {
             bool had = table.TryGetValue(key, out var old);
-            _undo.Add(() => { if (had) table[key] = old; else table.Remove(key); });
+            Undo.Add(() => { if (had) table[key] = old; else table.Remove(key); });
             table[key] = new Dictionary<string, int> { ["EtcfDust"] = dust };
         }
 
@@ -82,7 +65,7 @@ namespace Tests
         private Container ChestAt(float x, long owner, params ItemDrop.ItemData[] items)
         {
             var chest = Obj.Instantiate(Chest, new Vector3(x, 0f, 0f), Quaternion.identity).GetComponent<Container>();
-            _objects.Add(chest.gameObject);
+            Objects.Add(chest.gameObject);
             chest.GetComponent<ZNetView>().GetZDO().SetOwner(owner);
             items.ToList().ForEach(chest.GetInventory().AddItem);
             return chest;
@@ -93,7 +76,7 @@ namespace Tests
         private T Ui<T>() where T : Component
         {
             var ui = new GameObject("Etcf" + typeof(T).Name, typeof(T)).GetComponent<T>();
-            _objects.Add(ui.gameObject);
+            Objects.Add(ui.gameObject);
             return ui;
         }
 
@@ -212,12 +195,12 @@ namespace Tests
             Cost(EnchantingTableUpgrades.UpgradeCosts, (EnchantingFeature.Sacrifice, 2), 5);
             Cost(EnchantingTableUpgrades.UpgradeCosts, (EnchantingFeature.Enchant, 1), 7);
             GameObject table = Obj.Instantiate(Table);
-            _objects.Add(table);
+            Objects.Add(table);
             table.GetComponent<EnchantingTable>().SetFeatureLevel(EnchantingFeature.Sacrifice, 2);
             table.GetComponent<EnchantingTable>().SetFeatureLevel(EnchantingFeature.Enchant, 1);
             table.GetComponent<Piece>().DropResources();
             var drops = Obj.FindObjectsByType<ItemDrop>(FindObjectsSortMode.None).Where(d => d.name == "EtcfDust(Clone)").ToList();
-            _objects.AddRange(drops.Select(d => d.gameObject));
+            Objects.AddRange(drops.Select(d => d.gameObject));
             Assert.Equal(new[] { 5, 7 }, drops.Select(d => d.m_itemData.m_stack).OrderBy(n => n));
             Assert.Equal(3, EnchantingTableUpgrades.GetUpgradeCost(EnchantingFeature.Sacrifice, 1).Single().Item.m_stack);
         }
@@ -226,7 +209,7 @@ namespace Tests
         public void TableGetsSourceChestDurability()
         {
             WearNTear table = Table.GetComponent<WearNTear>();
-            _undo.Add(() => { table.m_damages = default; table.m_health = 100f; });
+            Undo.Add(() => { table.m_damages = default; table.m_health = 100f; });
             Set("TableDurability", "SourcePrefab", "EtcfStoneChest");
             void Awake() => AccessTools.Method(typeof(ZNetScene), "Awake").Invoke(ZNetScene.instance, null);
             Awake();
@@ -260,7 +243,7 @@ namespace Tests
         {
             GameObject mail = ObjectDB.instance.GetItemPrefab("EtcfMail");
             ObjectDB.instance.m_items.Add(mail);   // a second registration of the same item
-            _undo.Add(() => ObjectDB.instance.m_items.RemoveAt(ObjectDB.instance.m_items.LastIndexOf(mail)));
+            Undo.Add(() => ObjectDB.instance.m_items.RemoveAt(ObjectDB.instance.m_items.LastIndexOf(mail)));
             Assert.Equal(new[] { "EtcfHelm", "EtcfMail" }, New("EtcfHelm").GetMundaneSetPieces());
         }
     }

@@ -54,8 +54,8 @@ namespace EpicLoot.CraftingV2
             }
         }
 
-        public void RemoveItem(ItemDrop.ItemData item) => Items.Remove(item);
-        public void GiveItem(ItemDrop.ItemData item) => Player.m_localPlayer.GetInventory().AddItem(item);
+        internal void RemoveItem(ItemDrop.ItemData item) => Items.Remove(item);
+        internal void GiveItem(ItemDrop.ItemData item) => Player.m_localPlayer.GetInventory().AddItem(item);
         /// <summary>An item in the local player's own inventory.</summary>
         public bool IsEditable(ItemDrop.ItemData item) => Items.Contains(item);
     }

@@ -85,7 +85,7 @@ namespace EpicLoot
 
         private static bool CheatsActive => CheatForceMagicEffect || CheatDisableGating;
 
-        public static List<LootTable> GetLootTable(string objectName) =>
+        internal static List<LootTable> GetLootTable(string objectName) =>
             LootTables.TryGetValue(objectName, out List<LootTable> tables) ? tables : new List<LootTable>();
 
         public static List<GameObject> RollLootTableAndSpawnObjects(List<LootTable> lootTables, int level, string objectName, Vector3 dropPoint, bool allowBonusRolls)
@@ -305,7 +305,7 @@ namespace EpicLoot.GatedItemType
         public static bool IsItemAvailableUngated(string itemName, GatedItemTypeMode mode) => mode == GatedItemTypeMode.None || !CheckGateBossKill(itemName, mode);
 
         /// <summary>The biome whose boss keys include a key the item requires; Meadows for an item no boss gates.</summary>
-        public static Heightmap.Biome GetItemBiome(string itemName)
+        internal static Heightmap.Biome GetItemBiome(string itemName)
         {
             if (!AllItemsWithDetails.TryGetValue(itemName, out GatedItemDetails details)) return Heightmap.Biome.Meadows;
             var keys = details.RequiredBosses.Select(boss => GetBossKeyForMode(boss, GatedItemTypeMode.BossKillUnlocksCurrentBiomeItems)).ToList();

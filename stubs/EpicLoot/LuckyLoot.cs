@@ -11,7 +11,7 @@ namespace EpicLoot.MagicItemEffects.Shards
 {
     public static class LuckyLoot
     {
-        public const string EffectType = "Lucky";
+        private const string EffectType = "Lucky";
         private const float Range = 30f;
         private static ConfigEntry<int> _maxUnitsPerEntry, _maxAddedUnitsPerDeath;
         /// <summary>The drop whose Lucky bonus was rolled last.</summary>

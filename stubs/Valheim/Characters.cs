@@ -45,14 +45,10 @@ public class HitData
 
     public struct DamageTypes
     {
-        public float m_damage, m_blunt, m_slash, m_pierce, m_fire;
+        public float m_damage;
 
-        public void Modify(float multiplier)
-        {
-            m_damage *= multiplier; m_blunt *= multiplier; m_slash *= multiplier; m_pierce *= multiplier; m_fire *= multiplier;
-        }
-
-        public float GetTotalDamage() => m_damage + m_blunt + m_slash + m_pierce + m_fire;
+        public void Modify(float multiplier) => m_damage *= multiplier;
+        public float GetTotalDamage() => m_damage;
     }
 
     public DamageTypes m_damage;

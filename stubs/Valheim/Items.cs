@@ -252,14 +252,11 @@ public class Localization
 
     public static Localization instance => m_instance ??= new Localization();
 
-    private string m_language = "English";
-
     private void AddWord(string key, string value) => m_translations[key] = value;
 
     /// <summary>Loads a language: the stand-in has no language files, so it starts with no words.</summary>
     public bool SetupLanguage(string language)
     {
-        m_language = language;
         m_translations.Clear();
         return true;
     }

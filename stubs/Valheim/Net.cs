@@ -43,7 +43,6 @@ public struct ZDOID : IEquatable<ZDOID>
 
     public long UserID { get; }
     public uint ID { get; }
-    public bool IsNone() => UserID == 0 && ID == 0;
     public bool Equals(ZDOID other) => UserID == other.UserID && ID == other.ID;
     public override bool Equals(object other) => other is ZDOID id && Equals(id);
     public override int GetHashCode() => HashCode.Combine(UserID, ID);
@@ -81,7 +80,6 @@ public class ZDO
     private T Get<T>(int hash, T defaultValue) => _values.TryGetValue(hash, out object value) ? (T)Convert.ChangeType(value, typeof(T)) : defaultValue;
     public int GetInt(int hash, int defaultValue = 0) => Get(hash, defaultValue);
     public long GetLong(int hash, long defaultValue = 0) => Get(hash, defaultValue);
-    public float GetFloat(int hash, float defaultValue = 0) => Get(hash, defaultValue);
     public bool GetBool(int hash, bool defaultValue = false) => Get(hash, defaultValue);
     public string GetString(int hash, string defaultValue = "") => Get(hash, defaultValue);
     public int GetInt(string name, int defaultValue = 0) => GetInt(name.GetStableHashCode(), defaultValue);
@@ -90,7 +88,6 @@ public class ZDO
     public void Set(string name, string value) => Set(name.GetStableHashCode(), value);
     public void Set(int hash, int value) => _values[hash] = value;
     public void Set(int hash, long value) => _values[hash] = value;
-    public void Set(int hash, float value) => _values[hash] = value;
     public void Set(int hash, bool value) => _values[hash] = value;
     public void Set(int hash, string value) => _values[hash] = value;
 }
