@@ -16,6 +16,7 @@ GameObject Item(string name, string token, ItemType type)
 GameObject trophy = Item("TrophyEikthyr", "$item_trophy_eikthyr", ItemType.Trophy);
 GameObject antler = Item("HardAntler", "$item_hardantler", ItemType.Material);
 GameObject scale = Item("SerpentScale", "$item_serpentscale", ItemType.Material);
+GameObject pickaxe = Item("PickaxeAntler", "$item_pickaxe_antler", ItemType.Tool);
 GameObject eikthyr = StandInWorld.NewPrefab("Eikthyr", typeof(ZNetView), typeof(Character), typeof(BaseAI), typeof(CharacterDrop));
 eikthyr.GetComponent<Character>().m_name = "$enemy_eikthyr";
 eikthyr.GetComponent<Character>().m_boss = true;
@@ -26,7 +27,9 @@ golem.GetComponent<Character>().m_name = "$enemy_stonegolem";
 GameObject witch = StandInWorld.NewPrefab("BogWitch", typeof(ZNetView), typeof(Trader));
 witch.GetComponent<Trader>().m_name = "$npc_bogwitch";
 
-StandInWorld.Start(new[] { trophy, antler, scale, eikthyr, golem, witch }, "Viking");
+StandInWorld.Start(new[] { trophy, antler, scale, pickaxe, eikthyr, golem, witch }, "Viking");
+ObjectDB.instance.m_recipes.Add(new Recipe { m_item = pickaxe.GetComponent<ItemDrop>(),
+    m_resources = new[] { new Piece.Requirement { m_resItem = antler.GetComponent<ItemDrop>() } } });
 Chainloader.Start(AppContext.BaseDirectory);
 Terminal.InitTerminal();
 

@@ -133,6 +133,9 @@ namespace Tests
             Assert.True(filter.sizeDelta.x < 200f && filter.offsetMax.x == 200f);   // narrowed from the left
             ui.RefreshAvailableItems();
             Assert.Equal(2, EnchantingUIController.GetSacrificeItems().Count);
+            ui.AvailableItems.SelectAllToggle.isOn = true;   // the copied toggle left Select All its listener
+            Assert.Equal(2, ui.AvailableItems.GetSelectedItems<InventoryItemListElement>().Count);
+            ui.AvailableItems.SelectAllToggle.isOn = false;
             only.isOn = true;
             PlayerLoop.Step();
             Assert.Contains("InventoryOnly = true", File.ReadAllText(Path.Combine(BepInEx.Paths.ConfigPath, Guid + ".cfg")));
@@ -171,7 +174,7 @@ namespace Tests
             list.SetItems(new List<IListElement> { new InventoryItemListElement { Item = New("EtcfDust", 3, magic: true) } });
             MultiSelectItemListElement row = Row(list);
             TMP_Text amount = row.ItemTotalQuantity;
-            Color tint = Host.Setting<Color>(Guid, "CostLabels", "MissingIconTint").Value;
+            Color tint = new Color32(0x33, 0x66, 0x99, 0xFF);   // the tint the host's .cfg sets
             Assert.Equal(("3", tint, tint), (amount.text, row.ItemIcon.color, row.MagicBG.color));
             New("EtcfDust", 3, give: true);
             Set("CostLabels", "FontScale", 1.5f);
@@ -198,6 +201,9 @@ namespace Tests
             Objects.Add(table);
             table.GetComponent<EnchantingTable>().SetFeatureLevel(EnchantingFeature.Sacrifice, 2);
             table.GetComponent<EnchantingTable>().SetFeatureLevel(EnchantingFeature.Enchant, 1);
+            GameObject next = Obj.Instantiate(Table);
+            Objects.Add(next);
+            Assert.Equal(0, next.GetComponent<EnchantingTable>().GetFeatureLevel(EnchantingFeature.Enchant));   // each table has its own levels
             table.GetComponent<Piece>().DropResources();
             var drops = Obj.FindObjectsByType<ItemDrop>(FindObjectsSortMode.None).Where(d => d.name == "EtcfDust(Clone)").ToList();
             Objects.AddRange(drops.Select(d => d.gameObject));

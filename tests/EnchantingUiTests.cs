@@ -45,20 +45,20 @@ namespace Tests
             return tab;
         }
 
-        private static ItemDrop.ItemData Magic(string setId = "")
+        private static ItemDrop.ItemData Magic(string setId = "", params MagicItemEffect[] more)
         {
             var item = new ItemDrop.ItemData { m_shared = { m_name = "$glu_ring", m_itemType = ItemDrop.ItemData.ItemType.Utility } };
-            item.Data().GetOrCreate<MagicItemComponent>("").SetMagicItem(new MagicItem
-                { SetID = setId, Effects = { new MagicItemEffect { EffectType = "GluFire", EffectValue = 3f } } });
+            var magic = new MagicItem { SetID = setId, Effects = { new MagicItemEffect { EffectType = "GluFire", EffectValue = 3f } } };
+            magic.Effects.AddRange(more);
+            item.Data().GetOrCreate<MagicItemComponent>("").SetMagicItem(magic);
             return item;
         }
 
-        private AugmentUI AugmentTabShowing(ItemDrop.ItemData item, bool tooltipPrefab = false)
+        private AugmentUI AugmentTabShowing(ItemDrop.ItemData item)
         {
             var tab = Tab<AugmentUI>();
             tab.AvailableItems.SetItems(new List<IListElement> { new InventoryItemListElement { Item = item } });
             var row = tab.AvailableItems.GetComponentInChildren<MultiSelectItemListElement>();
-            if (tooltipPrefab) row.Tooltip.m_tooltipPrefab = new GameObject("TooltipPrefab");
             row.SelectQuantity(1, true);
             PlayerLoop.Step();
             return tab;
@@ -92,12 +92,13 @@ namespace Tests
         [Fact]
         public void AugmentSelectorsGetEffectTooltips()
         {
-            AugmentUI tab = AugmentTabShowing(Magic(), tooltipPrefab: true);
-            Toggle selector = Traverse.Create(tab).Field("_AugmentSelectors").GetValue<List<Toggle>>()[0];
-            UITooltip tooltip = selector.GetComponent<UITooltip>();
-            Assert.Equal("GluFire +3", tooltip.m_topic);
-            Assert.Equal("Adds 3 fire damage", tooltip.m_text);
-            Assert.Equal("TooltipPrefab", tooltip.m_tooltipPrefab.name);
+            AugmentUI tab = AugmentTabShowing(Magic("", new MagicItemEffect { EffectType = "GluFrost", EffectValue = 2f }));
+            List<Toggle> selectors = Traverse.Create(tab).Field("_AugmentSelectors").GetValue<List<Toggle>>();
+            UITooltip fire = selectors[0].GetComponent<UITooltip>(), frost = selectors[1].GetComponent<UITooltip>();
+            Assert.Equal(("GluFire +3", "Adds 3 fire damage"), (fire.m_topic, fire.m_text));
+            Assert.Equal(("GluFrost +2", "Adds 2 frost damage"), (frost.m_topic, frost.m_text));
+            Assert.NotNull(frost.m_tooltipPrefab);
+            Assert.DoesNotContain("Augment tooltip prefab unavailable", Host.Log);
         }
 
         [Fact]

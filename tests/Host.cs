@@ -25,6 +25,8 @@ namespace Tests
             File.WriteAllText(Path.Combine(Paths.ConfigPath, "dordaren.gatedlootunidentified.cfg"), "[ProgressionLoot]\n" +
                 "Unlocks = Epic:defeated_eikthyr:Eikthyr,Legendary:defeated_gdking:gd_king,Mythic:defeated_bonemass:Bonemass,Ancient:defeated_goblinking:GoblinKing\n" +
                 "BossFloors = Eikthyr:Epic:0.10,gd_king:Legendary:0.05,Bonemass:Legendary:0.07,Dragon:Legendary:0.10,GoblinKing:Legendary:0.15,SeekerQueen:Legendary:0.20,Fader:Legendary:0.50\n");
+            // A client whose missing-cost tint an admin set, as BepInEx writes a colour.
+            File.WriteAllText(Path.Combine(Paths.ConfigPath, "dordaren.enchanttablechestfix.cfg"), "[CostLabels]\nMissingIconTint = 336699FF\n");
             StandInWorld.Start(Prefabs(), "Tester");
             Chainloader.Start(AppContext.BaseDirectory);
             Terminal.InitTerminal();

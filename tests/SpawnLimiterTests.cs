@@ -58,7 +58,7 @@ namespace Tests
         public void CreatureSpawnerWaitsForItsDeadline()
         {
             (_rules.Value, _catchAll.Value) = (Group, false);
-            GameObject other = Make(Golem + "_TW", 3000f, 3010f);
+            GameObject other = Make(Golem + "_TW", 3000f, 3180f);   // 180 m: inside the five-zone sector lookup
             Make(Golem, 3010f, 3000f).GetComponent<Character>().SetTamed(true);   // not counted
             CreatureSpawner spawner = Spawner(3000f, 3000f);
             ZDO zdo = spawner.GetComponent<ZNetView>().GetZDO();

@@ -34,14 +34,9 @@ namespace GatedLootUnidentified
    parsed=next;
   }
   internal static Heightmap.Biome BiomeAt(Vector3 position)=>Heightmap.FindBiome(position);
-  // The floor in force for a kill in the biome, counting its own lifts; logLookup also logs the lookup
-  // (the kill path passes false and reports the kill's lifts once through Log).
-  internal static Scope ForBiome(Heightmap.Biome biome,bool logLookup)
-  {
-   Scope scope=parsed.TryGetValue(biome,out var floor)?new Scope{Biome=biome,Floor=floor}:null;
-   if(logLookup&&ProgressionLoot.Verbose)Plugin.Log.LogInfo($"RarityFloor biome={biome}: "+(scope==null?"none":scope.Floor.ToString()));
-   return scope;
-  }
+  // The floor in force for a kill in the biome, counting its own lifts. The kill path, the only caller,
+  // passes logLookup false and reports the kill's lifts once through Log.
+  internal static Scope ForBiome(Heightmap.Biome biome,bool logLookup)=>parsed.TryGetValue(biome,out var floor)?new Scope{Biome=biome,Floor=floor}:null;
   internal static ItemRarity Raise(Scope scope,ItemRarity rarity)
   {
    if(scope==null||rarity>=scope.Floor)return rarity;

@@ -6,6 +6,7 @@ using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Text;
+using UnityEngine;
 
 namespace BepInEx.Configuration
 {
@@ -71,12 +72,21 @@ namespace BepInEx.Configuration
         public abstract object BoxedValue { get; set; }
         public abstract Type SettingType { get; }
 
-        internal static string Serialize(object value) => value is bool flag ? (flag ? "true" : "false") : Convert.ToString(value, CultureInfo.InvariantCulture);
+        internal static string Serialize(object value) => value is bool flag ? (flag ? "true" : "false")
+            : value is Color color ? string.Concat(new[] { color.r, color.g, color.b, color.a }.Select(c => Mathf.RoundToInt(Mathf.Clamp01(c) * 255f).ToString("X2")))
+            : Convert.ToString(value, CultureInfo.InvariantCulture);
 
         internal void Parse(string text)
         {
-            try { BoxedValue = SettingType.IsEnum ? Enum.Parse(SettingType, text, true) : TypeDescriptor.GetConverter(SettingType).ConvertFromInvariantString(text); }
+            try { BoxedValue = SettingType.IsEnum ? Enum.Parse(SettingType, text, true) : SettingType == typeof(Color) ? ParseColor(text) : TypeDescriptor.GetConverter(SettingType).ConvertFromInvariantString(text); }
             catch (Exception) { }
+        }
+
+        /// <summary>A colour as BepInEx writes it, hex RRGGBBAA.</summary>
+        private static Color ParseColor(string text)
+        {
+            uint rgba = uint.Parse(text.Trim('#'), NumberStyles.HexNumber);
+            return new Color32((byte)(rgba >> 24), (byte)(rgba >> 16), (byte)(rgba >> 8), (byte)rgba);
         }
     }
 

@@ -62,7 +62,10 @@ namespace EpicLoot.CraftingV2
 
     public class EnchantingTable : MonoBehaviour
     {
-        private readonly Dictionary<EnchantingFeature, int> _levels = new Dictionary<EnchantingFeature, int>();
+        private Dictionary<EnchantingFeature, int> _levels;
+
+        /// <summary>Each table gets its own levels (a copy must not share the prefab's).</summary>
+        private void Awake() => _levels = new Dictionary<EnchantingFeature, int>();
 
         /// <summary>The level EpicLoot stores for a new table's feature, counting from 0 = unlocked: Sacrifice is open from the start, the rest are locked (-1).</summary>
         public static int GetDefaultFeatureLevel(EnchantingFeature feature) => feature == EnchantingFeature.Sacrifice ? 0 : -1;

@@ -42,6 +42,8 @@ namespace EpicLoot_UnityLib
 
     public class MultiSelectItemListElement : MonoBehaviour
     {
+        /// <summary>The tooltip prefab every row's tooltip shows, as EpicLoot's rows carry the game's.</summary>
+        private static GameObject _tooltipPrefab;
         private IListElement _item;
         private int _selected;
         public bool ReadOnly;
@@ -56,6 +58,7 @@ namespace EpicLoot_UnityLib
             ItemIcon = Controls.Add<Image>(this, "Icon", 0f, 64f);
             ItemTotalQuantity = Controls.Add<TextMeshProUGUI>(this, "Quantity", 0f, 64f);
             Tooltip = gameObject.AddComponent<UITooltip>();
+            Tooltip.m_tooltipPrefab = _tooltipPrefab ??= new GameObject("TooltipPrefab");
         }
 
         internal IListElement Element => _item;

@@ -205,7 +205,9 @@ namespace UnityEngine
                     if (c is Transform t) t.m_children = t.m_children.ConvertAll(child => (Transform)map[child]);
                     for (Type type = c.GetType(); type != typeof(Object); type = type.BaseType)
                         foreach (FieldInfo field in type.GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly))
-                            if (field.Name != "m_gameObject" && field.GetValue(c) is Object target && map.TryGetValue(target, out Object mapped))
+                            if (field.GetValue(c) is Events.UnityEventBase unityEvent)
+                                field.SetValue(c, Activator.CreateInstance(unityEvent.GetType())); // runtime listeners stay with the original
+                            else if (field.Name != "m_gameObject" && field.GetValue(c) is Object target && map.TryGetValue(target, out Object mapped))
                                 field.SetValue(c, mapped);
                 }
             GameObject root = copies[0];

@@ -5,7 +5,9 @@ using System.Collections.Generic;
 
 namespace UnityEngine.Events
 {
-    public class UnityEvent
+    public abstract class UnityEventBase { }
+
+    public class UnityEvent : UnityEventBase
     {
         private readonly List<Action> _listeners = new List<Action>();
         public void AddListener(Action call) => _listeners.Add(call);
@@ -13,7 +15,7 @@ namespace UnityEngine.Events
         public void Invoke() { foreach (Action call in _listeners.ToArray()) call(); }
     }
 
-    public class UnityEvent<T>
+    public class UnityEvent<T> : UnityEventBase
     {
         private readonly List<Action<T>> _listeners = new List<Action<T>>();
         public void AddListener(Action<T> call) => _listeners.Add(call);

@@ -156,7 +156,7 @@ public class ZDOMan
 public static class SimulationDistance
 {
     /// <summary>The game's active area around a zone, in zones.</summary>
-    public static int OriginalDistance = 2;
+    public static int OriginalDistance = 5;
 }
 
 public interface ISocket
