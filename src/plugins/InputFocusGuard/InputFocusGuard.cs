@@ -176,7 +176,7 @@ namespace InputFocusGuard
         {
             if (!GuardEnabled.Value || !TextFieldFocused()) return true;
             KeyCode key;
-            if (Enum.TryParse(__0, true, out key) && KeyAllowlist.Contains(key)) return true;
+            if (Enum.TryParse(__0.Replace(" ", "").Replace("ctrl", "control").Replace("cmd", "command"), true, out key) && KeyAllowlist.Contains(key)) return true;
             __result = false;
             if (Verbose.Value && !_loggedRawInput) { _loggedRawInput = true; Log.LogInfo("InputFocusGuard: blocked raw Input key " + __0); }
             return false;

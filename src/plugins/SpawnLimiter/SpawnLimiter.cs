@@ -132,7 +132,7 @@ namespace SpawnLimiter
                 if (!rule.PrefabHashes.Contains(prefabHash)) continue;
                 var existing = CountGroup(rule, center, ZDOID.None);
                 if (existing < rule.Max) continue;
-                double minutes = existing <= 1 ? UnityEngine.Random.Range(Math.Min(FirstMinMinutes.Value, FirstMaxMinutes.Value), Math.Max(FirstMinMinutes.Value, FirstMaxMinutes.Value)) : existing * (double)MinutesPerCreature.Value;
+                double minutes = existing <= 1 ? UnityEngine.Random.Range(Math.Min(FirstMinMinutes.Value, FirstMaxMinutes.Value), Math.Max(FirstMinMinutes.Value, FirstMaxMinutes.Value)) : Math.Min(existing * (double)MinutesPerCreature.Value, 1440d);
                 deadline = now + (long)(minutes * 600000000d);
                 if (Verbose.Value) Log.LogInfo(string.Format(CultureInfo.InvariantCulture, "[SpawnLimiter] deferred {0} at ({1:0.#},{2:0.#}) for {3:0.0} min: {4} of group '{5}' within {6} m", prefab, center.x, center.z, minutes, existing, rule.DisplayName, rule.Radius));
                 return true;
