@@ -363,7 +363,7 @@ namespace GatedLootUnidentified
 
         private static void AugmentUpdate_Postfix(AugmentUI __instance)
         {
-            if (!((Behaviour)__instance).isActiveAndEnabled) return;
+            if (!__instance.isActiveAndEnabled) return;
             bool active = AugmentDetailsActive();
             if (active == _lastDetails) return;
             _lastDetails = active;
@@ -753,7 +753,7 @@ namespace GatedLootUnidentified
 
         // The biome cap is raised for biomes in the bypass set and for tiers unlocked at
         // the table; everything else falls through to EpicLoot.
-        private static readonly System.Reflection.FieldInfo _localizationInstance = AccessTools.Field(typeof(Localization), "m_instance");
+        private static readonly FieldInfo _localizationInstance = AccessTools.Field(typeof(Localization), "m_instance");
 
         private static bool BiomeCap_Prefix(Heightmap.Biome biome, ref Heightmap.Biome __result)
         {
@@ -928,7 +928,7 @@ namespace GatedLootUnidentified
 
                 if (TableLevelBlocked(datas, out var levelReason))
                 {
-                    ((Selectable)__instance.MainButton).interactable = false;
+                    __instance.MainButton.interactable = false;
                     Append(__instance, levelReason);
                     if (button) button.gameObject.SetActive(false);
                     return;
@@ -949,7 +949,7 @@ namespace GatedLootUnidentified
 
                 if (!Plugin.AllowPerItemPayment.Value || !unlocks.TryGetValue(biomeName, out var cost))
                 {
-                    ((Selectable)__instance.MainButton).interactable = false;
+                    __instance.MainButton.interactable = false;
                     Append(__instance, lockPrefix + " Locked until the boss is killed" + (unlocks.ContainsKey(biomeName) ? " or the tier is unlocked." : "."));
                 }
                 else
@@ -965,8 +965,8 @@ namespace GatedLootUnidentified
                     var costRows = new Dictionary<string, int>();
                     foreach (var row in baseRows)
                     {
-                        string row_prefab = PrefabName(row.Item);
-                        if (row_prefab != null) costRows[row_prefab] = (costRows.TryGetValue(row_prefab, out var m) ? m : 0) + row.Item.m_stack;
+                        string rowPrefab = PrefabName(row.Item);
+                        if (rowPrefab != null) costRows[rowPrefab] = (costRows.TryGetValue(rowPrefab, out var m) ? m : 0) + row.Item.m_stack;
                     }
                     foreach (var kv in selectionCost)
                     {
@@ -980,8 +980,8 @@ namespace GatedLootUnidentified
                     }
                     __instance.CostList.SetItems(baseRows.Cast<IListElement>().ToList());
 
-                    bool affordable = ((Selectable)__instance.MainButton).interactable && CanAfford(costRows);
-                    ((Selectable)__instance.MainButton).interactable = affordable;
+                    bool affordable = __instance.MainButton.interactable && CanAfford(costRows);
+                    __instance.MainButton.interactable = affordable;
                     Append(__instance, lockPrefix + $" Identify fee: {PerItemAmount(cost)} {DisplayName(cost.Item)} per item, or unlock {biomeName} permanently for {cost.Amount} {DisplayName(cost.Item)}.");
                 }
 

@@ -229,9 +229,9 @@ namespace GatedLootUnidentified
     if(e==null||string.IsNullOrEmpty(e.Item))continue;
     double weight=Math.Max(0,scaleWeights?LootScalingMath.ScaledWeight(e,scaling?.LootSteps??0):e.Weight);
     if(weight<=0)continue;
-    var forced=new LootDrop{Item=e.Item,Rarity=new float[6]};forced.Rarity[(int)rarity]=100;forced.RarityItems=e.RarityItems;
-    if(forced.RarityItems!=null&&forced.RarityItems.Count>0)ResolveRarity.Invoke(null,new object[]{forced,0f});
-    string name=forced.Item;
+    var forcedDrop=new LootDrop{Item=e.Item,Rarity=new float[6]};forcedDrop.Rarity[(int)rarity]=100;forcedDrop.RarityItems=e.RarityItems;
+    if(forcedDrop.RarityItems!=null&&forcedDrop.RarityItems.Count>0)ResolveRarity.Invoke(null,new object[]{forcedDrop,0f});
+    string name=forcedDrop.Item;
     if(!path.Add(name))continue;
     try
     {
@@ -240,7 +240,7 @@ namespace GatedLootUnidentified
      object[] args={name,scaling,null,null};
      if((bool)ResolveTable.Invoke(null,args)){ExpandPool((LootDrop[])args[2],(LootScalingContext)args[3],true,chance,candidates,path,rarity);continue;}
      var prefab=ObjectDB.instance.GetItemPrefab(name);var drop=prefab!=null?prefab.GetComponent<ItemDrop>():null;
-     if(!(bool)IsDenied.Invoke(null,new object[]{name})&&drop!=null&&EpicLoot.EpicLoot.CanBeMagicItem(drop.m_itemData))candidates.Add(new LootDrop{Item=name,Weight=(float)chance,Rarity=forced.Rarity});
+     if(!(bool)IsDenied.Invoke(null,new object[]{name})&&drop!=null&&EpicLoot.EpicLoot.CanBeMagicItem(drop.m_itemData))candidates.Add(new LootDrop{Item=name,Weight=(float)chance,Rarity=forcedDrop.Rarity});
     }
     finally{path.Remove(name);}
    }
