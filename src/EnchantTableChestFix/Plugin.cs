@@ -520,7 +520,7 @@ namespace EnchantTableChestFix
                 harmony.Patch(byName, prefix: new HarmonyMethod(typeof(Plugin), "BeforeRemoveItemByName"));
             }
 
-            Log.LogInfo("EnchantTableChestFix 1.7.0 active: claiming chest ownership " +
+            Log.LogInfo(NAME + " " + VERSION + " active: claiming chest ownership " +
                         "before enchanting-table removals.");
         }
 
@@ -827,13 +827,12 @@ namespace EnchantTableChestFix
                 {
                     return true;
                 }
-                var empty = new List<InventoryItemListElement>();
                 if (Verbose.Value)
                 {
                     Log.LogInfo("Table refund: skipped free starting level " + level +
                                 " for " + feature + ".");
                 }
-                __result = empty;
+                __result = new List<InventoryItemListElement>();
                 return false;
             }
             catch (Exception ex)
@@ -1042,10 +1041,10 @@ namespace EnchantTableChestFix
                 FieldInfo field =
                     plugin != null ? plugin.GetField("mRange", BindingFlags.Static | BindingFlags.NonPublic | BindingFlags.Public) : null;
                 object value = field != null ? field.GetValue(null) : null;
-                ConfigEntry<float> variance = value as ConfigEntry<float>;
-                if (variance != null)
+                ConfigEntry<float> range = value as ConfigEntry<float>;
+                if (range != null)
                 {
-                    return variance.Value + 1f;
+                    return range.Value + 1f;
                 }
             }
             catch (Exception)
