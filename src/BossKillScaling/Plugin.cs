@@ -375,7 +375,7 @@ namespace BossKillScaling
 
             Assembly sls = Chainloader.PluginInfos[SLS_GUID].Instance.GetType().Assembly;
 
-            System.Type? FindType(string name)
+            Type? FindType(string name)
             {
                 try { return sls.GetTypes().FirstOrDefault(t => t.Name == name); }
                 catch (ReflectionTypeLoadException e) { return e.Types.FirstOrDefault(t => t != null && t.Name == name); }
@@ -606,8 +606,8 @@ namespace BossKillScaling
         private static int Stars(string prefab, double distance)
         {
             if(BossFixedStars.TryGetValue(Prefab(prefab),out int fixedStars))return fixedStars;
-            int values=Formula(LadderInput(prefab,Count(prefab)));
-            return Math.Min(values,Math.Min(ProgressCap(out _),
+            int ladderStars=Formula(LadderInput(prefab,Count(prefab)));
+            return Math.Min(ladderStars,Math.Min(ProgressCap(out _),
                 BossMaxStars.TryGetValue(Prefab(prefab),out int specific)?specific:Math.Min(RingCap(distance),MaxStars.Value)));
         }
 
@@ -679,11 +679,11 @@ namespace BossKillScaling
                 int count=Count(prefab);
                 int counterInput=LadderInput(prefab,count);
                 int needed=Formula(counterInput);
-                bool count_=(CountCappedKills.Value||killed>=needed)&&count<int.MaxValue;
-                if(count_)
+                bool counted=(CountCappedKills.Value||killed>=needed)&&count<int.MaxValue;
+                if(counted)
                     ZoneSystem.instance.SetGlobalKey(CounterPrefix+prefab+" "+(count+1).ToString(CultureInfo.InvariantCulture));
                 if(Verbose.Value)
-                    Log.LogInfo($"{prefab} destroyed on server: stars={killed}, uncapped requirement={needed}, counter={count}, weight={Weight(prefab)}, ladder input={counterInput}{FixedInfo(prefab)}; "+(count_?(killed<needed?"counted (capped fight); ":"counted; ")+$"increment requested to {count+1}.":"skipped (clipped or counter full)."));
+                    Log.LogInfo($"{prefab} destroyed on server: stars={killed}, uncapped requirement={needed}, counter={count}, weight={Weight(prefab)}, ladder input={counterInput}{FixedInfo(prefab)}; "+(counted?(killed<needed?"counted (capped fight); ":"counted; ")+$"increment requested to {count+1}.":"skipped (clipped or counter full)."));
             }
             catch(Exception error)
             {
