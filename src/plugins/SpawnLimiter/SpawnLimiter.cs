@@ -103,10 +103,10 @@ namespace SpawnLimiter
 
         internal static bool Blocked(string prefabName, Vector3 center, ZDOID exclude, out Rule rule)
         {
-            var prefab = prefabName.GetStableHashCode();
+            var prefabHash = prefabName.GetStableHashCode();
             foreach (var candidate in Rules)
             {
-                if (!candidate.PrefabHashes.Contains(prefab)) continue;
+                if (!candidate.PrefabHashes.Contains(prefabHash)) continue;
                 if (CountGroup(candidate, center, exclude) >= candidate.Max) { rule = candidate; return true; }
             }
             rule = null;
@@ -121,7 +121,7 @@ namespace SpawnLimiter
 
         static bool IsDeferred(long deadline, long now)
         {
-            return deadline > now && deadline - now <= 864000000000L;
+            return deadline > now && deadline - now <= TimeSpan.TicksPerDay;
         }
 
         static bool TryDefer(string prefab, Vector3 center, long now, out long deadline)
@@ -133,7 +133,7 @@ namespace SpawnLimiter
                 var existing = CountGroup(rule, center, ZDOID.None);
                 if (existing < rule.Max) continue;
                 double minutes = existing <= 1 ? UnityEngine.Random.Range(Math.Min(FirstMinMinutes.Value, FirstMaxMinutes.Value), Math.Max(FirstMinMinutes.Value, FirstMaxMinutes.Value)) : Math.Min(existing * (double)MinutesPerCreature.Value, 1440d);
-                deadline = now + (long)(minutes * 600000000d);
+                deadline = now + (long)(minutes * TimeSpan.TicksPerMinute);
                 if (Verbose.Value) Log.LogInfo(string.Format(CultureInfo.InvariantCulture, "[SpawnLimiter] deferred {0} at ({1:0.#},{2:0.#}) for {3:0.0} min: {4} of group '{5}' within {6} m", prefab, center.x, center.z, minutes, existing, rule.DisplayName, rule.Radius));
                 return true;
             }
@@ -146,7 +146,7 @@ namespace SpawnLimiter
             if (Warnings.Add(patch)) Log.LogWarning(patch + " spawn limit failed; allowing vanilla behavior: " + error.Message);
         }
 
-        static System.Collections.IEnumerator DestroyBlockedSpawn(GameObject go)
+        static IEnumerator DestroyBlockedSpawn(GameObject go)
         {
             WaitForEndOfFrame wait;
             try { wait = new WaitForEndOfFrame(); } catch (Exception e) { WarnOnce("BaseAI.Awake deferred destroy", e); yield break; }
