@@ -6,7 +6,6 @@ using System;
 using System.Collections.Generic;
 using System.Reflection;
 using UnityEngine;
-using BF = System.Reflection.BindingFlags;
 
 namespace GamepadKeyRemap
 {
@@ -99,11 +98,11 @@ namespace GamepadKeyRemap
             if (_activeFrame != frame) { _gamepadActive = ZInput.IsGamepadActive(); _activeFrame = frame; }
             if (!_gamepadActive) return false;
             if (rule.Frame == frame) return true;
-            bool prefix = true;
-            for (int i = 0; i < rule.Buttons.Length - 1; i++) prefix &= ZInput.GetButton(rule.Buttons[i]);
+            bool modifiersHeld = true;
+            for (int i = 0; i < rule.Buttons.Length - 1; i++) modifiersHeld &= ZInput.GetButton(rule.Buttons[i]);
             string trigger = rule.Buttons[rule.Buttons.Length - 1];
-            rule.Down = prefix && ZInput.GetButtonDown(trigger);
-            rule.Held = prefix && ZInput.GetButton(trigger);
+            rule.Down = modifiersHeld && ZInput.GetButtonDown(trigger);
+            rule.Held = modifiersHeld && ZInput.GetButton(trigger);
             rule.Up = ZInput.GetButtonUp(trigger);
             rule.Frame = frame;
             if (rule.Down && Verbose.Value) Log.LogInfo(NAME + ": " + rule.Key + " <- " + rule.Combo + " pressed");
