@@ -6,7 +6,6 @@ using System;
 using System.Reflection;
 using UnityEngine;
 using UnityEngine.UI;
-using BF = System.Reflection.BindingFlags;
 
 namespace RepairPriority
 {
