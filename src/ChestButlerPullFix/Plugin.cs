@@ -26,7 +26,7 @@ public class Plugin : BaseUnityPlugin {
   private static readonly Dictionary<string, Container> Known = new();
   private static readonly FieldInfo NView = AccessTools.Field(typeof(Container), "m_nview");
   private static readonly int NoCrafty = "AzuCraftyBoxes_NoCrafty".GetStableHashCode();
-  private static FieldInfo Manual, Chests, Uid, Source;
+  private static FieldInfo ManualOnly, Chests, Uid, ExcludedAsSource;
 
   private static bool Marked(Container c)
       => c != null && ((ZNetView) NView.GetValue(c))?.GetZDO()?.GetBool(NoCrafty, false) == true;
@@ -36,7 +36,7 @@ public class Plugin : BaseUnityPlugin {
     try {
       var zdo = ((ZNetView) NView.GetValue(__0))?.GetZDO();
       if (Planning && zdo != null) Known[zdo.m_uid.ToString()] = __0;
-      if (Marked(__0)) Manual.SetValue(__result, true);
+      if (Marked(__0)) ManualOnly.SetValue(__result, true);
     } catch (Exception e) {
       DisableNoCrafty(e);
     }
@@ -50,7 +50,7 @@ public class Plugin : BaseUnityPlugin {
     try {
       foreach (var chest in (IEnumerable) Chests.GetValue(__0))
         if (Known.TryGetValue((string) Uid.GetValue(chest), out var c) && Marked(c))
-          Source.SetValue(chest, true);
+          ExcludedAsSource.SetValue(chest, true);
     } catch (Exception e) {
       DisableNoCrafty(e);
     }
@@ -90,11 +90,11 @@ public class Plugin : BaseUnityPlugin {
       var spec = AccessTools.Method(filters, "GetSpec", [typeof(Container)]);
       var buildPlan = AccessTools.Method(butlerAssembly.GetType("ChestButler.Core.Organizer"), "BuildPlan");
       var plan = AccessTools.Method(butlerAssembly.GetType("ChestButler.Core.OrganizePlanner"), "Plan");
-      Manual = AccessTools.Field(butlerAssembly.GetType("ChestButler.Core.FilterSpec"), "ManualOnly");
+      ManualOnly = AccessTools.Field(butlerAssembly.GetType("ChestButler.Core.FilterSpec"), "ManualOnly");
       Chests = AccessTools.Field(butlerAssembly.GetType("ChestButler.Core.PlannerInput"), "Chests");
       Uid = AccessTools.Field(butlerAssembly.GetType("ChestButler.Core.ChestView"), "UidKey");
-      Source = AccessTools.Field(butlerAssembly.GetType("ChestButler.Core.ChestView"), "ExcludedAsSource");
-      if (spec == null || buildPlan == null || plan == null || Manual == null || Chests == null || Uid == null || Source == null || NView == null)
+      ExcludedAsSource = AccessTools.Field(butlerAssembly.GetType("ChestButler.Core.ChestView"), "ExcludedAsSource");
+      if (spec == null || buildPlan == null || plan == null || ManualOnly == null || Chests == null || Uid == null || ExcludedAsSource == null || NView == null)
         throw new MissingMemberException("NoCrafty reflection targets");
       harmony.Patch(buildPlan,
         prefix: new HarmonyMethod(typeof(Plugin), nameof(BeginPlan)),
