@@ -393,8 +393,7 @@ public class Plugin : BaseUnityPlugin
             var p = z.GetPosition();
             GetOwner(z.GetOwner(), out var owner, out var ownerId);
             var players = new List<string>();
-            var peerPlayers = ZNet.instance.GetPeers();
-            foreach (var peer in peerPlayers)
+            foreach (var peer in ZNet.instance.GetPeers())
                 if (WithinBossRange(peer.m_refPos, p)) players.Add(peer.m_playerName);
             var local = Player.m_localPlayer;
             if (local != null && WithinBossRange(local.transform.position, p)) players.Add(local.GetPlayerName());
